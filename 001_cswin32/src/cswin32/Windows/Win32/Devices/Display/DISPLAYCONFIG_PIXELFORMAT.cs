@@ -1,0 +1,15 @@
+namespace Windows.Win32.Devices.Display;
+
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public enum DISPLAYCONFIG_PIXELFORMAT : int
+{
+    DISPLAYCONFIG_PIXELFORMAT_8BPP = 1,
+
+    DISPLAYCONFIG_PIXELFORMAT_16BPP = 2,
+
+    DISPLAYCONFIG_PIXELFORMAT_24BPP = 3,
+
+    DISPLAYCONFIG_PIXELFORMAT_32BPP = 4,
+
+    DISPLAYCONFIG_PIXELFORMAT_NONGDI = 5,
+}

@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+
+namespace Windows.Win32.Devices.Display;
+
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public struct DISPLAYCONFIG_TARGET_MODE
+{
+    public DISPLAYCONFIG_VIDEO_SIGNAL_INFO targetVideoSignalInfo;
+}

@@ -1,0 +1,9 @@
+namespace Windows.Win32.Foundation;
+
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public struct PROPERTYKEY
+{
+    public global::System.Guid fmtid;
+
+    public uint pid;
+}

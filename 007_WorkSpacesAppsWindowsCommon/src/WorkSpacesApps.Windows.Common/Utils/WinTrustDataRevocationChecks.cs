@@ -1,0 +1,8 @@
+namespace WorkSpacesApps.Windows.Common.Utils
+{
+    internal enum WinTrustDataRevocationChecks : uint
+    {
+        None,
+        WholeChain,
+    }
+}

@@ -1,0 +1,11 @@
+namespace WorkSpacesApps.Windows.Common.Utils
+{
+    internal enum WinTrustDataStateAction : uint
+    {
+        Ignore,
+        Verify,
+        Close,
+        AutoCache,
+        AutoCacheFlush,
+    }
+}

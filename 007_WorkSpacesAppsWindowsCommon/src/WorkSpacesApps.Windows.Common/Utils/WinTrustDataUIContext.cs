@@ -1,0 +1,8 @@
+namespace WorkSpacesApps.Windows.Common.Utils
+{
+    internal enum WinTrustDataUIContext : uint
+    {
+        Execute,
+        Install,
+    }
+}

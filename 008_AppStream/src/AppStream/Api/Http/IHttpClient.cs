@@ -1,0 +1,7 @@
+namespace AppStream.Api.Http
+{
+    public interface IHttpClient
+    {
+        HttpClientResponse Send(HttpClientRequest request);
+    }
+}

@@ -1,0 +1,9 @@
+namespace AppStream.Api.Model
+{
+    public enum FleetType
+    {
+        INSTANT_ON,
+        ON_DEMAND,
+        AMETHYST
+    }
+}

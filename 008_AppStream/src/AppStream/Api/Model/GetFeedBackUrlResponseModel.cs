@@ -1,0 +1,7 @@
+namespace AppStream.Api.Model
+{
+    public class GetFeedBackUrlResponseModel
+    {
+        public string FeedBackUrl { get; set; }
+    }
+}

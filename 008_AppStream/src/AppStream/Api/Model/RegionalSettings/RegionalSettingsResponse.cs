@@ -1,0 +1,5 @@
+namespace AppStream.Api.Model.RegionalSettings
+{
+    public class RegionalSettingsResponse
+    { }
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace AppStream.Api.Model
+{
+    public class S3PresignedPostResponse
+    {
+        [JsonProperty("presignedUploadParams")]
+        public PresignedUploadParams presignedUploadParams { get; set; }
+
+        public class PresignedUploadParams
+        {
+            [JsonProperty("url")]
+            public string url { get; set; }
+
+            [JsonProperty("fields")]
+            public Dictionary<string, string> fields { get; set; }
+        }
+    }
+}

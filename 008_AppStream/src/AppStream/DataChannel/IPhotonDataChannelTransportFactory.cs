@@ -1,0 +1,7 @@
+namespace AppStream.DataChannel
+{
+    internal interface IPhotonDataChannelTransportFactory
+    {
+        IPhotonDataChannelTransport Create();
+    }
+}

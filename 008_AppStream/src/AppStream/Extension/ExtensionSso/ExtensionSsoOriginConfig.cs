@@ -1,0 +1,8 @@
+namespace AppStream.ExtensionSso
+{
+    internal static class ExtensionSsoOrigin
+    {
+        internal const string Allowed = "chrome-extension://EXTENSION_ID_PLACEHOLDER/";
+        internal const bool IsDebugBuild = false;
+    }
+}

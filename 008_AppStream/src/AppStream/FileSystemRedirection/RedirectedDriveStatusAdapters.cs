@@ -1,0 +1,12 @@
+using DcvWpf;
+
+namespace AppStream.FileSystemRedirection
+{
+    public enum RedirectedDriveDisplayStatus
+    {
+        Sharing,
+        Share,
+        Unsharing,
+        Unshare
+    }
+}

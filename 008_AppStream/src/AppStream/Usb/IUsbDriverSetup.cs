@@ -1,0 +1,11 @@
+namespace AppStream.Usb
+{
+    /// <summary>
+    /// Abstraction over the driver install / remove flow.
+    /// </summary>
+    internal interface IUsbDriverSetup
+    {
+        void InstallOrUpdate();
+        void Uninstall();
+    }
+}

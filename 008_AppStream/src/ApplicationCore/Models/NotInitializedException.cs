@@ -1,0 +1,19 @@
+using System;
+
+namespace AppStream.Model
+{
+    class NotInitializedException : Exception
+    {
+        public NotInitializedException() : base()
+        {
+        }
+
+        public NotInitializedException(string message) : base(message)
+        {
+        }
+
+        public NotInitializedException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
