@@ -19,7 +19,7 @@ public sealed class AutoUpdateService
     {
         _log.Info($"Target framework {RuntimeInformation.FrameworkDescription}");
         IFileValidator fileValidator = new DsaSignatureFileValidator();
-        ISettingsProvider settingsProvider = new SettingsProvider(SettingsProvider.Context.Service);
+        ISettingsProvider settingsProvider = new SettingsProvider(SettingsProvider.Context.PerMachine);
         IAppConfig appConfig = new WindowsAppConfig(settingsProvider);
         IUserPreferenceStore userPreferenceStore = new UserProfileRegionDiscovery();
         IClientIdProvider clientIdProvider = new UserProfileClientIdDiscovery();

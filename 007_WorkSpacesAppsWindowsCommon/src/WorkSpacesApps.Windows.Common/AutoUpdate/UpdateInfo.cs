@@ -71,6 +71,11 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
     public enum DownloadFailureType
     {
         /// <summary>
+        /// No failure.
+        /// </summary>
+        None = -1,
+
+        /// <summary>
         /// Socket failure.
         /// </summary>
         SocketError = 0,
@@ -204,5 +209,20 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
         /// Checks that will next occur 24 hours from now will be at the extended 24 hour cycle interval.
         /// </summary>
         RetryExtended = 5,
+
+        /// <summary>
+        /// The installed version is already the latest, or the update does not apply to this client.
+        /// </summary>
+        AlreadyLatest = 6,
+
+        /// <summary>
+        /// Another update check holds the lock.
+        /// </summary>
+        LockNotAcquired = 7,
+
+        /// <summary>
+        /// The update check failed with an exception.
+        /// </summary>
+        Exception = 8,
     }
 }

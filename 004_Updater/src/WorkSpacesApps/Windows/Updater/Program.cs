@@ -32,7 +32,7 @@ internal class Program
                 return;
             }
             var fileValidator = new DsaSignatureFileValidator();
-            var settingsProvider = new SettingsProvider(SettingsProvider.Context.User);
+            var settingsProvider = new SettingsProvider(SettingsProvider.Context.PerUser);
             var appConfig = new WindowsAppConfig(settingsProvider);
             IUserPreferenceStore userPreferenceStore = new UserPreferenceStore(settingsProvider);
             IClientIdProvider clientIdProvider = new SettingsProviderClientIdProvider(settingsProvider);

@@ -130,7 +130,7 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
 
         private RegistryKey OpenAppStreamClientLocalMachineSubkey()
         {
-            using var softwareSubkey = Registry.LocalMachine.OpenSubKey(SoftwareSubkey);
+            using var softwareSubkey = Registry.LocalMachine?.OpenSubKey(SoftwareSubkey);
             using var amazonSubkey = softwareSubkey?.OpenSubKey(AmazonSubKey);
             var appStreamClientSubkey = amazonSubkey?.OpenSubKey(AppStreamClientSubKey);
             if (appStreamClientSubkey == null)

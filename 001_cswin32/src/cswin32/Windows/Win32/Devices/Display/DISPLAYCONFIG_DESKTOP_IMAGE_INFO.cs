@@ -1,0 +1,13 @@
+using Windows.Win32.Foundation;
+
+namespace Windows.Win32.Devices.Display;
+
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public struct DISPLAYCONFIG_DESKTOP_IMAGE_INFO
+{
+    public POINTL PathSourceSize;
+
+    public RECTL DesktopImageRegion;
+
+    public RECTL DesktopImageClip;
+}

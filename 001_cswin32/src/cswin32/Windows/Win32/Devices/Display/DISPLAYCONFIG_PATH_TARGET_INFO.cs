@@ -1,0 +1,45 @@
+using System.Runtime.InteropServices;
+using Windows.Win32.Foundation;
+
+namespace Windows.Win32.Devices.Display;
+
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public struct DISPLAYCONFIG_PATH_TARGET_INFO
+{
+    public LUID adapterId;
+
+    public uint id;
+
+    public _Anonymous_e__Union Anonymous;
+
+    public DISPLAYCONFIG_VIDEO_OUTPUT_TECHNOLOGY outputTechnology;
+
+    public DISPLAYCONFIG_ROTATION rotation;
+
+    public DISPLAYCONFIG_SCALING scaling;
+
+    public DISPLAYCONFIG_RATIONAL refreshRate;
+
+    public DISPLAYCONFIG_SCANLINE_ORDERING scanLineOrdering;
+
+    public BOOL targetAvailable;
+
+    public uint statusFlags;
+
+    [StructLayout(LayoutKind.Explicit)]
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+    public struct _Anonymous_e__Union
+    {
+        [FieldOffset(0)]
+        public uint modeInfoIdx;
+
+        [FieldOffset(0)]
+        public _Anonymous_e__Struct Anonymous;
+
+        [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+        public struct _Anonymous_e__Struct
+        {
+            public uint _bitfield;
+        }
+    }
+}

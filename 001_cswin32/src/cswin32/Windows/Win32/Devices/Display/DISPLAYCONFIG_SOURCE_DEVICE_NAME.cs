@@ -1,0 +1,9 @@
+namespace Windows.Win32.Devices.Display;
+
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public struct DISPLAYCONFIG_SOURCE_DEVICE_NAME
+{
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER header;
+
+    public __char_32 viewGdiDeviceName;
+}

@@ -1,0 +1,36 @@
+namespace Windows.Win32.UI.WindowsAndMessaging;
+
+[global::System.Flags]
+[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.298+e4a7320acd.RR")]
+public enum SET_WINDOW_POS_FLAGS : uint
+{
+    SWP_ASYNCWINDOWPOS = 0x00004000,
+
+    SWP_DEFERERASE = 0x00002000,
+
+    SWP_DRAWFRAME = 0x00000020,
+
+    SWP_FRAMECHANGED = 0x00000020,
+
+    SWP_HIDEWINDOW = 0x00000080,
+
+    SWP_NOACTIVATE = 0x00000010,
+
+    SWP_NOCOPYBITS = 0x00000100,
+
+    SWP_NOMOVE = 0x00000002,
+
+    SWP_NOOWNERZORDER = 0x00000200,
+
+    SWP_NOREDRAW = 0x00000008,
+
+    SWP_NOREPOSITION = 0x00000200,
+
+    SWP_NOSENDCHANGING = 0x00000400,
+
+    SWP_NOSIZE = 0x00000001,
+
+    SWP_NOZORDER = 0x00000004,
+
+    SWP_SHOWWINDOW = 0x00000040,
+}

@@ -1,0 +1,49 @@
+namespace WorkSpacesApps.Windows.Common.Store
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using WorkSpacesApps.Windows.Common.Settings;
+
+    /// <summary>
+    /// Finds the viewer's per-user files for a process that may run as another account (the service runs as SYSTEM):
+    /// the current user's file, else the newest one across the user profiles.
+    /// </summary>
+    internal static class UserProfileFiles
+    {
+        internal static readonly string LocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
+        // Profiles folder, e.g. C:\Users (the parent of the Public profile).
+        internal static readonly string ProfilesRoot = Path.GetDirectoryName(Environment.GetEnvironmentVariable("PUBLIC") ?? string.Empty);
+
+        // The per-user SettingsProvider files, relative to LocalApplicationData (<profile>\AppData\Local).
+        private static readonly SettingsProvider PerUserSettings = new SettingsProvider(SettingsProvider.Context.PerUser);
+
+        internal static readonly string ClientIdFile = Path.GetRelativePath(LocalAppData, PerUserSettings.ClientIdFilePath);
+
+        internal static readonly string UserPreferenceFile = Path.GetRelativePath(LocalAppData, PerUserSettings.UserPreferenceFilePath);
+
+        /// <summary>
+        /// Returns the current user's file if it exists, else the newest one at the same place in the profiles under the root, else null.
+        /// </summary>
+        internal static string Find(string relativeFile, string localAppData, string profilesRoot)
+        {
+            var currentUserFile = Path.Combine(localAppData, relativeFile);
+            if (File.Exists(currentUserFile))
+            {
+                return currentUserFile;
+            }
+
+            if (string.IsNullOrEmpty(profilesRoot) || !Directory.Exists(profilesRoot))
+            {
+                return null;
+            }
+
+            return Directory.GetDirectories(profilesRoot)
+                .Select(profile => new FileInfo(Path.Combine(profile, "AppData", "Local", relativeFile)))
+                .Where(file => file.Exists)
+                .OrderByDescending(file => file.LastWriteTimeUtc)
+                .FirstOrDefault()?.FullName;
+        }
+    }
+}
