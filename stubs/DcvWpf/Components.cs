@@ -473,14 +473,7 @@ namespace DcvWpf
         public TimezoneRedirectionFeatureStatus TimezoneRedirectionFeatureStatus
         {
             get => _timezoneRedirectionFeatureStatus;
-            set
-            {
-                if (_timezoneRedirectionFeatureStatus == TimezoneRedirectionFeatureStatus.AlwaysOn || _timezoneRedirectionFeatureStatus == TimezoneRedirectionFeatureStatus.AlwaysOff)
-                {
-                    throw new FeatureUnavailableException("Timezone redirection is enforced by the server");
-                }
-                Set(ref _timezoneRedirectionFeatureStatus, value);
-            }
+            set => Set(ref _timezoneRedirectionFeatureStatus, value);
         }
 
         internal void ClearIdleWarning() => ClosureTimeIdleWarningUTC = null;

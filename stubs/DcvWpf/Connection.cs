@@ -63,7 +63,7 @@ namespace DcvWpf
         public ConnectionFailureReason Reason { get; }
     }
 
-    public abstract class ObservableComponent : INotifyPropertyChanged
+    internal abstract class ObservableComponent : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -93,13 +93,14 @@ namespace DcvWpf
         private readonly InformationComponent _info;
         private readonly FileStorageComponent _fileStorage = new FileStorageComponent();
         private readonly FileSystemRedirectionComponent _fileSystemRedirection = new FileSystemRedirectionComponent();
+        private const int StreamStartDelayMs = 250;
         private int _connected;
 
         internal static DcvConnection Active { get; private set; }
 
         internal DcvConnection(DcvConfiguration configuration, SynchronizationContext context)
         {
-            _context = context;
+            _context = context ?? UiContext.Find();
             _display = new DisplayComponent(_input, Post, configuration.StartSeamless);
             _info = new InformationComponent(configuration.Host, configuration.Transport == TransportType.QUIC ? TransportType.QUIC : TransportType.WebSockets);
             ClientExtensionData = configuration.ClientExtensionData;
@@ -128,15 +129,15 @@ namespace DcvWpf
             _webcam.SetConnected(true);
             _printer.SetConnected(true);
             _fileSystemRedirection.SetConnected(true);
-            // The stream starts once the caller has taken the connection in hand (after its continuation has run).
-            Post(() => Post(() =>
+            // Like the first frames from a server, the stream starts a moment later, on the app's UI thread where there is one.
+            Task.Delay(StreamStartDelayMs).ContinueWith(_ => Post(() =>
             {
                 if (IsConnected)
                 {
                     _display.Start();
                     CustomComponent.OpenAll();
                 }
-            }));
+            }), TaskScheduler.Default);
         }
 
         internal void Post(Action action)

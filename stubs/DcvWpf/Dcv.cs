@@ -83,7 +83,7 @@ namespace DcvWpf
         public static Proxy NTLMProxy(string host, uint port, string user = null, string password = null)
         {
             var proxy = Create("http", host, port, user, password);
-            if (user == null)
+            if (string.IsNullOrEmpty(user))
             {
                 proxy.WebProxy.Credentials = CredentialCache.DefaultNetworkCredentials;
             }

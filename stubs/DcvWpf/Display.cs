@@ -3,11 +3,14 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 
 namespace DcvWpf
 {
@@ -292,6 +295,28 @@ namespace DcvWpf
             {
                 pressed.Add(new ShortcutKey(name, KeyboardLocation.Right, true));
             }
+        }
+    }
+
+    internal static class UiContext
+    {
+        internal static SynchronizationContext Find()
+        {
+            try
+            {
+                return FromApplication();
+            }
+            catch (Exception)
+            {
+                return null; // No WPF runtime here (tests off Windows): events are raised on pool threads.
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static SynchronizationContext FromApplication()
+        {
+            Dispatcher dispatcher = System.Windows.Application.Current?.Dispatcher;
+            return dispatcher == null ? null : new DispatcherSynchronizationContext(dispatcher);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace AppStream
@@ -17,7 +18,7 @@ namespace AppStream
         public static readonly string AppDataLocalAmazonAppStreamClientPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Amazon", "AppStreamClient");
 
-        public const string ClientIdFilePath = ".client_id";
+        public static readonly string ClientIdFilePath = Path.Combine(AppDataLocalAmazonAppStreamClientPath, ".client_id");
 
         public static readonly string AppFirstRunFilePath = Path.Combine(AppDataLocalAmazonAppStreamClientPath, "first_run");
 
@@ -39,9 +40,54 @@ namespace AppStream
 
         public const string LastAccessedRegion = "lastAccessedRegion";
 
+        public const string UserPreferenceClientMode = "clientMode";
+
+        // The viewer's remembered settings (UserPreferenceStore keys).
+        public const string UserClientSettings = "userClientSettings";
+        public const string UserPreferenceAutoSharedUsbDevices = "autoSharedUsbDevices";
+        public const string UserPreferenceRememberFullscreenMode = "rememberFullscreenMode";
+        public const string UserPreferenceFullscreenMode = "fullscreenMode";
+        public const string UserPreferenceFullscreenMonitorIds = "fullscreenMonitorIds";
+
+        // Streaming instance platforms (StartStreamingRequest.PlatformType).
+        public const string AmazonLinux2OSType = "AMAZON_LINUX2";
+        public static readonly ICollection<string> SupportedLinuxOSTypes = new HashSet<string> { AmazonLinux2OSType, "RHEL8", "ROCKY_LINUX8" };
+
+        // Rendering of the session: one window (classic, one monitor) or one per monitor/seamless window.
+        public const DcvWpf.RenderingMode SingleWindowRenderMode = DcvWpf.RenderingMode.SingleWindow;
+        public const DcvWpf.RenderingMode MultiWindowRenderMode = DcvWpf.RenderingMode.MultiWindow;
+
+        // Portal metric "connectionDisconnected_D<code>:windows" per disconnection reason; 0 emits none.
+        public static readonly Dictionary<DcvWpf.DisconnectionReason, int> DisconnectionReasonToDCode = new Dictionary<DcvWpf.DisconnectionReason, int>
+        {
+            { DcvWpf.DisconnectionReason.None, 0 },
+            { DcvWpf.DisconnectionReason.ClientRequested, 1 },
+            { DcvWpf.DisconnectionReason.ServerRequested, 2 },
+            { DcvWpf.DisconnectionReason.ConnectionLost, 3 },
+            { DcvWpf.DisconnectionReason.IdleTimeout, 4 },
+            { DcvWpf.DisconnectionReason.AuthenticationFailed, 5 },
+        };
+
         public const string MetricSeparator = ".";
         public const string MetricTimeSuffix = "time";
         public const string MetricSuccessSuffix = "success";
         public const string MetricErrorSuffix = "error";
+
+        // File-system redirection: labels are made from paths ("C:\Users\x" -> "C_Users_x") and shown in the session.
+        public const char Colon = ':';
+        public const char FolderPathDelimiter = '\\';
+        public const char LabelNameDelimiter = '_';
+        public static readonly char[] LabelNameExcludeChars = { '/', '*', '?', '"', '<', '>', '|' };
+        public const int MaxLabelSize = 64;
+        public const string FileSystemRedirectionCustomDefaultFolderRegistryKey = "FileSystemRedirectionCustomDefaultFolders";
+        public static readonly string[] FileSystemRedirectionCustomDefaultFoldersDelimiter = { "|" };
+        public static readonly Utils.KnownFolder[] FileSystemRedirectionKnownFolders =
+            { Utils.KnownFolder.Desktop, Utils.KnownFolder.Documents, Utils.KnownFolder.Downloads };
+        public const string FileSystemRedirectionAddDriveMetric = "FileSystemRedirection.AddDrive";
+        public const string FileSystemRedirectionAddFolderMetric = "FileSystemRedirection.AddFolder";
+        public const string FileSystemRedirectionDeleteMetric = "FileSystemRedirection.Delete";
+        public const string FileSystemRedirectionSaveConfigurationMetric = "FileSystemRedirection.SaveConfiguration";
+        public const string FileSystemRedirectionShareMetric = "FileSystemRedirection.Share";
+        public const string FileSystemRedirectionUnshareMetric = "FileSystemRedirection.Unshare";
     }
 }

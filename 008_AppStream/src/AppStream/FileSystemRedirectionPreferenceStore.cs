@@ -1,5 +1,4 @@
 using System;
-using AppStream.Contract.Interface;
 
 namespace AppStream
 {

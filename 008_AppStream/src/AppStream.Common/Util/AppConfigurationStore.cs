@@ -1,4 +1,3 @@
-using Amazon.AppStream.Client.AutoUpdate;
 using Microsoft.Win32;
 
 namespace AppStream;

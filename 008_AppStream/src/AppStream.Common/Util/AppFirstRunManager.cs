@@ -1,5 +1,4 @@
 using System;
-using AppStream.AutoUpdate;
 using AppStream.Infrastructure;
 
 namespace AppStream

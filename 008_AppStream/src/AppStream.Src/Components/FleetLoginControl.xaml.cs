@@ -8,7 +8,6 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 using AppStream.Components.Helper;
 using AppStream.Components.Model;
-using AppStream.Data;
 using AppStream.DataChannel;
 using AppStream.Log;
 using AppStream.Model;

@@ -246,7 +246,7 @@ namespace AppStream.Api
                 throw new HttpClientException(
                     response.StatusCode,
                     response.Body,
-                    "Unexpected redirect status: " + response.StatusCode);
+                    "Unexpected redirect status: " + response.StatusCode, null);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
-using AppStream.Components.Dialog.Common;
 using AppStream.Components.Utils;
 using AppStream.Log;
 

@@ -18,7 +18,7 @@ using static AppStream.Usb.Constants;
 
 namespace AppStream.Usb
 {
-    internal class UsbDriverSetup : IUsbDriverSetup
+    public class UsbDriverSetup : IUsbDriverSetup
     {
         private static readonly ILog Log;
         private static readonly string UsbDriverInstallerDirectory;

@@ -1,4 +1,3 @@
-using AppStream.UserSettings.Model;
 
 namespace AppStream.UserSettings
 {

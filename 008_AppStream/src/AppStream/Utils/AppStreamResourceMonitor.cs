@@ -19,7 +19,7 @@ namespace AppStream.Utils
         internal long PrivateMemorySizeBytes { get; }
     }
 
-    internal class AppStreamResourceMonitor : IDisposable
+    public class AppStreamResourceMonitor : IDisposable
     {
         [SuppressMessage("Design", "CA1859")]
         private static readonly ILog Log = LogManager.GetLogger(typeof(AppStreamResourceMonitor));

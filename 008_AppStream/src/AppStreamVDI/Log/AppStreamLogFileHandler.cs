@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using AppStream.Api;
-using AppStream.Counters;
 
 namespace AppStream.Log
 {

@@ -2,7 +2,7 @@ using System;
 
 namespace AppStream.Model
 {
-    class NotInitializedException : Exception
+    public class NotInitializedException : Exception
     {
         public NotInitializedException() : base()
         {

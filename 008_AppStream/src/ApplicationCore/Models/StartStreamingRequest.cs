@@ -62,6 +62,7 @@ namespace AppStream.Model
         /// </summary>
         /// <value>Application ID to connect to</value>
         [JsonPropertyName("appId")]
+        [JsonProperty("appId")]
         public string ApplicationId { get; set; }
 
         /// <summary>
@@ -69,6 +70,7 @@ namespace AppStream.Model
         /// </summary>
         /// <value>App launch click timestamp epoch time (in Utc)</value>
         [JsonPropertyName("appLaunchClickTimeInUtc")]
+        [JsonProperty("appLaunchClickTimeInUtc")]
         public double? ApplicationClickTimeInUtc { get; set; }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace AppStream.Api.Model
         public string PlatformType { get; set; }
         public string FleetType { get; set; }
         public bool ApplicationSettingsEnabled { get; set; }
-        public List<RegionalSetting> RegionalSettings { get; set; }
+        public List<AppStream.Model.RegionalSetting> RegionalSettings { get; set; }
         public string QuicEndpoint { get; set; }
         public string PreferredProtocol { get; set; }
         public InboundEncryptionContext SessionEncryptionContext { get; set; }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using AppStream.Components.Dialog.Common;
 using AppStream.Components.Utils;
 using log4net;
 using Microsoft.Win32;

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using Nager.PublicSuffix;
 using System.Net.NetworkInformation;
 
 namespace AppStream.Log

@@ -5,10 +5,10 @@ namespace AppStream.Infrastructure
     internal sealed class AppStreamRegistry : IAppStreamRegistry
     {
         public IAppStreamRegistryKey OpenCurrentUserSubKey(string path, bool writable)
-            => AppStreamRegistryKey.Wrap(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path, writable));
+            => AppStreamRegistryKey.Wrap(Microsoft.Win32.Registry.CurrentUser?.OpenSubKey(path, writable));
 
         public IAppStreamRegistryKey OpenLocalMachineSubKey(string path)
-            => AppStreamRegistryKey.Wrap(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path));
+            => AppStreamRegistryKey.Wrap(Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(path));
 
         public IAppStreamRegistryKey OpenCurrentUserBaseKey()
             => AppStreamRegistryKey.Wrap(RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default));

@@ -43,7 +43,7 @@ namespace AppStream.Log
         /// <param name="metricName"></param>
         /// <param name="metricValue"></param>
         /// <param name="dimensions"></param>
-        public static void EmitCount(string metricName, double metricValue, List<Dimension> dimensions = null)
+        public static void EmitCount(string metricName, double metricValue = 1, List<Dimension> dimensions = null)
         {
             EmitMetric(metricName, metricValue, StandardUnit.Count, dimensions);
         }
@@ -149,6 +149,9 @@ namespace AppStream.Log
                 throw;
             }
         }
+        public static object Instrument(Func<object> func, string functionName, List<Dimension> dimensions = null)
+            => Instrument<object>(func, functionName, dimensions);
+
         private static void EmitHttpStatusFromHttpClientException(string functionName, HttpClientException ex)
         {
             try

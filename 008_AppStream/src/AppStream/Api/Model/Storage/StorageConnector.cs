@@ -26,6 +26,8 @@ namespace AppStream.Api.Model.Storage
     public enum AssociationStatus
     {
         LINKED,
-        NOT_LINKED
+        NOT_LINKED,
+        ASSOCIATED,
+        READY_TO_BE_ASSOCIATED
     }
 }

@@ -1,0 +1,17 @@
+// Stand-in for the Chromium browser engine's JavaScript binding event (CefSharp.Event).
+using System;
+
+namespace CefSharp.Event
+{
+    public class JavascriptBindingEventArgs : EventArgs
+    {
+        public JavascriptBindingEventArgs(IJavascriptObjectRepository objectRepository, string objectName)
+        {
+            ObjectRepository = objectRepository;
+            ObjectName = objectName;
+        }
+
+        public IJavascriptObjectRepository ObjectRepository { get; }
+        public string ObjectName { get; }
+    }
+}
