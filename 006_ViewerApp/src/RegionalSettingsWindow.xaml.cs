@@ -16,7 +16,6 @@ using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
-using OxyPlot;
 
 namespace ViewerApp
 

@@ -2,9 +2,6 @@ using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.TextFormatting;
-using AppStream.Api.Model.Session;
-using AppStream.Components.DcvWindow;
-using AppStream.Components.Feedback;
 using AppStream.Components.TimerDialogs;
 using AppStream.DataChannel;
 using AppStream.Model;
@@ -12,7 +9,6 @@ using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
-using OxyPlot;
 
 namespace ViewerApp
 {

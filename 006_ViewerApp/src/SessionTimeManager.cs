@@ -1,7 +1,6 @@
 using System;
 using System.Timers;
 using System.Windows.Threading;
-using AppStream.Api.Model.Session;
 using AppStream.Components.TimerDialogs;
 using AppStream.DataChannel;
 using log4net;

@@ -208,19 +208,13 @@ namespace DcvWpf
             return true;
         }
 
+        // V4 keeps to IPv4; V6 allows both families, IPv6 first; AUTO takes the resolver's order.
         internal static async Task<IPAddress[]> ResolveAsync(string host, IpVersion ipVersion, CancellationToken token)
         {
-            var family = ipVersion switch
-            {
-                IpVersion.V4 => AddressFamily.InterNetwork,
-                IpVersion.V6 => AddressFamily.InterNetworkV6,
-                _ => AddressFamily.Unspecified
-            };
-            if (IPAddress.TryParse(host, out IPAddress literal))
-            {
-                return family == AddressFamily.Unspecified || literal.AddressFamily == family ? new[] { literal } : Array.Empty<IPAddress>();
-            }
-            return await Dns.GetHostAddressesAsync(host, family, token);
+            var family = ipVersion == IpVersion.V4 ? AddressFamily.InterNetwork : AddressFamily.Unspecified;
+            var addresses = IPAddress.TryParse(host, out IPAddress literal) ? new[] { literal } : await Dns.GetHostAddressesAsync(host, family, token);
+            addresses = addresses.Where(a => family == AddressFamily.Unspecified || a.AddressFamily == family).ToArray();
+            return ipVersion == IpVersion.V6 ? addresses.OrderBy(a => a.AddressFamily == AddressFamily.InterNetworkV6 ? 0 : 1).ToArray() : addresses;
         }
 
         internal static async Task<bool> TcpAsync(string host, int port, IpVersion ipVersion, int timeoutMs)
@@ -228,14 +222,20 @@ namespace DcvWpf
             using var cts = new CancellationTokenSource(timeoutMs);
             try
             {
-                var addresses = await ResolveAsync(host, ipVersion, cts.Token);
-                if (addresses.Length == 0)
+                foreach (var address in await ResolveAsync(host, ipVersion, cts.Token))
                 {
-                    return false;
+                    try
+                    {
+                        using var client = new TcpClient(address.AddressFamily);
+                        await client.ConnectAsync(address, port, cts.Token);
+                        return true;
+                    }
+                    catch (SocketException)
+                    {
+                        // Try the next address.
+                    }
                 }
-                using var client = new TcpClient(addresses[0].AddressFamily);
-                await client.ConnectAsync(addresses, port, cts.Token);
-                return client.Connected;
+                return false;
             }
             catch (Exception e) when (e is SocketException || e is OperationCanceledException)
             {

@@ -33,6 +33,7 @@ using System.Windows.Media;
 using ViewerApp;
 
 using ViewerApp.Utils;
+using Application = System.Windows.Application;
 
 namespace ViewerApp
 {

@@ -18,13 +18,9 @@ using AppStream.Log;
 using Photon.DataChannel.Messages;
 using CollectionExtensions;
 using log4net;
-using AppStreamClient;
-using ViewerApp.AppCatalogs;
 using ViewerApp.Seamless;
 using Keyboard = System.Windows.Input.Keyboard;
 using UserControl = System.Windows.Controls.UserControl;
-using ViewerApp.Enterprise;
-using AppStream.Identity;
 
 namespace ViewerApp
 {
@@ -630,7 +626,7 @@ namespace ViewerApp
             {
                 if (App.Configuration.SeamlessWindows)
                 {
-                    AppLauncher.GetAppLauncher()?.UpdateStatusBarWithCustomMessage(message);
+                    AppLauncher.GetAppLauncher()?.UpdateStatusBarWithCustomMessage(message, 0, isIndeterminate: true);
                 }
                 else
                 {

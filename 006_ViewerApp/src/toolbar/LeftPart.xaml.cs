@@ -1,11 +1,5 @@
 using AppStream;
-using AppStream.Ng.Applications;
-using AppStream.Ng.Display;
-using AppStream.Ng.Model;
-using AppStream.Ng.Recording;
-using AppStream.Ng.SessionInfo;
 using AppStream.Model;
-using AppStream.Telemetry.WebParams;
 using DcvWpf;
 using log4net;
 using System;

@@ -1,20 +1,13 @@
-using AppStream.Ng.Applications;
-using AppStream.Ng.Display;
-using AppStream.Ng.Model;
-using AppStream.Ng.Recording;
-using AppStream.Ng.SessionInfo;
 using AppStream.Model;
-using AppStream.Telemetry.WebParams;
 using DcvWpf;
 using log4net;
-using OxyPlot.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using Point = System.Windows.Point;
 using MessageBox = System.Windows.MessageBox;
 using Binding = System.Windows.Data.Binding;
 using BindingOperations = System.Windows.Data.BindingOperations;
-using AppStream.Userpool.UserpoolSessionAuth;
+using static AppStream.Userpool.UserpoolSessionAuth;
 
 namespace ViewerApp
 {

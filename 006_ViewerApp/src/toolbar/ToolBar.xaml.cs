@@ -1,6 +1,4 @@
 using AppStream;
-using AppStream.RegionalSettings;
-using AppStream.Windows;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -14,9 +14,8 @@ namespace ViewerApp
         public WebcamWindow(IStreamingComponent webcam, NotificationManager notificationManager)
         {
             this.InitializeComponent();
-            this.DataContext = this;
-
             this.Webcam = webcam;
+            this.DataContext = this;
         }
 
         private void window_SourceInitialized(object sender, System.EventArgs e)

@@ -39,6 +39,7 @@ using Timer = System.Timers.Timer;
 using UriBuilder = System.UriBuilder;
 using HttpUtility = System.Web.HttpUtility;
 using Button = System.Windows.Controls.Button;
+using TransportType = DcvWpf.TransportType;
 
 namespace ViewerApp
 {
@@ -1480,7 +1481,7 @@ namespace ViewerApp
             Log.Info($"Finished PreSession for UserSession: {sessionModel.ToLoggableString()}");
             
             if (sessionModel?.InstanceDirectoryDetails?.status != null 
-                && sessionModel?.InstanceDirectoryDetails?.status != CertificateAuthorityStatus.CaNotInUse
+                && sessionModel?.InstanceDirectoryDetails?.status != CertificateAuthorityStatus.DISABLED
             )
             {
                 UserLogonCertificateManager.Init(apiClient, sessionModel);

@@ -216,7 +216,7 @@ namespace ViewerApp
 
         private void DisplayUsbDriverSetupFailureMessage()
         {
-            UsbDriverSetup.DriverStatus driverStatus = UsbDriverSetup.DriverStatus.DRIVER_NOT_INSTALLED;
+            UsbDriverSetup.DriverStatus driverStatus = UsbDriverSetup.DriverStatus.NotInstalled;
             try
             {
                 driverStatus = UsbDriverSetup.GetDriverStatus();
@@ -226,7 +226,7 @@ namespace ViewerApp
                 Log.Warn("Error while detecting USB driver status", e);
             }
 
-            if (driverStatus == UsbDriverSetup.DriverStatus.DRIVER_NOT_INSTALLED)
+            if (driverStatus == UsbDriverSetup.DriverStatus.NotInstalled)
             {
 
                 UsbDriverSetupFailureWindow window = new UsbDriverSetupFailureWindow(

@@ -8,7 +8,7 @@ using log4net.Appender;
 using System.Reflection;
 using System.Linq;
 using AppStream;
-using AppStream.Constants;
+using static AppStream.Constants;
 using DcvWpf;
 using System.Net.Security;
 using AppStream.Log;
@@ -49,7 +49,7 @@ namespace ViewerApp
             ApplicationConfiguration defaults = new ApplicationConfiguration();
             ProxyType = ConfigurationManagerExtension.ProxyTypeFromString(ProxyType).ToString().ToLower();
             string transport = Transport?.ToLower() ?? defaults.Transport;
-            if (transport != "auto" && !Enum.TryParse(transport, true, out TransportType ignore))
+            if (transport != "auto" && !Enum.TryParse(transport, true, out DcvWpf.TransportType ignore))
             {
                 transport = defaults.Transport;
             }
@@ -146,7 +146,7 @@ namespace ViewerApp
                 {
                     if (!bool.TryParse(new AppStreamClientRegistryManager().GetSubKeyValue("HardwareRenderingEnabled"), out bool hardwareRenderingEnabled)) hardwareRenderingEnabled = true;
                     Log.Info($"Is hardware rendering enabled? : {hardwareRenderingEnabled}");
-                    return hardwareRenderingEnabled ? base.RendererType : DcvWpf.RendererType.SOFTWARE.ToString();
+                    return hardwareRenderingEnabled ? base.RendererType : DcvWpf.RendererType.Software.ToString();
                 }
                 catch (Exception e)
                 {

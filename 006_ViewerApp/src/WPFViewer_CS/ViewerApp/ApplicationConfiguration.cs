@@ -1,4 +1,4 @@
-using AppStream.Constants;
+using static AppStream.Constants;
 using AppStream.Log;
 using log4net;
 using System;
@@ -73,7 +73,7 @@ namespace ViewerApp
             set
             {
                 _seamlessWindows = value;
-                AppStreamMetricHandler.SetClientMode(_seamlessWindows ? ClientMode.SEAMLESS : ClientMode.CLASSIC);
+                AppStreamMetricHandler.SetClientMode(_seamlessWindows ? ClientMode.Seamless : ClientMode.Classic);
                 Log.Info(_seamlessWindows ? "Starting seamless mode" : "Starting classic mode");
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using AppStream.DataTransfer;
 using System.Windows.Media;
 
 namespace ViewerApp

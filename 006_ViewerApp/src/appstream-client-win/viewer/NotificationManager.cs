@@ -17,7 +17,6 @@ using System.Printing;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using AppStream.Log;
-using ViewerApp.Notifications;
 using System.Windows;
 
 namespace ViewerApp

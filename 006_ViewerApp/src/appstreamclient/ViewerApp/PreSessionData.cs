@@ -15,7 +15,6 @@ namespace ViewerApp
         internal String AuthToken;
         internal bool StartSeamless;
         internal IpVersion IpVersion;
-        internal CertificateManager certificateManager;
         internal string ExtensionData;
     }
 }

@@ -6,16 +6,11 @@ using System.Windows.Media.Animation;
 using System.Windows.Resources;
 using System.Windows.Threading;
 using AppStream;
-using AppStream.Auth.Model;
 using AppStream.Log;
-using AppStream.Util;
-using Squirrel;
-using AppStream.AuthProvider;
 using Threading = System.Threading;
 using DataMessages = Photon.DataChannel.Messages;
 using Photon.DataChannel.Messages;
 using MessagesType = Photon.DataChannel.Messages.MessagesType;
-using ViewerApp.Core.Diagnostics;
 
 namespace ViewerApp
 {

@@ -22,14 +22,13 @@ using AppStream.Utils;
 using System.Windows.Media.Imaging;
 using System.Threading;
 using System.Web;
-using ViewerApp.Utils.FleetAuth;
 using System.Collections.Specialized;
 using System.Windows.Shell;
 using AppStream.Properties;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Automation;
-using ViewerApp.CollectionExtensions;
+using CollectionExtensions;
 using Application = System.Windows.Application;
 
 namespace ViewerApp.Seamless

@@ -1,3 +1,6 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
 using DcvWpf;
 
 namespace AppStream.FileSystemRedirection
@@ -20,6 +23,22 @@ namespace AppStream.FileSystemRedirection
                 default:
                     return RedirectedDriveDisplayStatus.Share;
             }
+        }
+    }
+
+    /// <summary>
+    /// Binds a drive's status to the text of its share button.
+    /// </summary>
+    public class RedirectedDriveStatusConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return ((RedirectedDriveStatus)value).ToDisplayStatus().ToString();
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -1,4 +1,3 @@
-using AppStreamViewerApp.Properties;
 using System.Windows;
 
 namespace AppStreamViewerApp.Common

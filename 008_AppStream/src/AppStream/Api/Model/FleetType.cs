@@ -4,6 +4,7 @@ namespace AppStream.Api.Model
     {
         INSTANT_ON,
         ON_DEMAND,
-        AMETHYST
+        AMETHYST,
+        ELASTIC
     }
 }

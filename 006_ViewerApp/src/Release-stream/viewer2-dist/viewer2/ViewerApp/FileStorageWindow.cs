@@ -62,8 +62,8 @@ namespace ViewerApp
         public static readonly Dictionary<string, Photon.DataChannel.Messages.StorageType> StorageProviderNameToStorageTypeMap =
             new Dictionary<string, Photon.DataChannel.Messages.StorageType>
             {
-                { GoogleDriveButtonName, Photon.DataChannel.Messages.StorageType.GoogleDrive },
-                { OneDriveButtonName, Photon.DataChannel.Messages.StorageType.OneDrive }
+                { GoogleDriveButtonName, Photon.DataChannel.Messages.StorageType.GOOGLE_DRIVE },
+                { OneDriveButtonName, Photon.DataChannel.Messages.StorageType.ONEDRIVE }
             };
 
         private static readonly string[] ReadOnlyFSPathArray = { "/", "", "/Google Drive", "/OneDrive" };

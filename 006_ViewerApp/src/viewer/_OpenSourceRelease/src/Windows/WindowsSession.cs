@@ -9,7 +9,6 @@ using AppStream.FileSystemRedirection;
 using AppStream.Interfaces;
 using AppStream.Log;
 using AppStream.Model;
-using AppStream.Seamless;
 using AppStream.Utils;
 using DcvWpf;
 using Microsoft.Win32;
@@ -3880,7 +3879,7 @@ namespace ViewerApp
                     var storageConnectors = apiClient.GetStorageConnectors().StorageConnectors;
                     foreach (var storageConnector in storageConnectors ?? Enumerable.Empty<StorageConnector>())
                     {
-                        if (storageConnector.AssociationStatus == AssociationStatus.Associated)
+                        if (storageConnector.AssociationStatus == AssociationStatus.ASSOCIATED)
                         {
                             nonDefaultStorageConnectors.Add(storageConnector);
                         }

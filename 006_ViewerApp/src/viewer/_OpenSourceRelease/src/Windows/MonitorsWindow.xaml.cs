@@ -1,0 +1,28 @@
+using System.Windows;
+
+namespace ViewerApp
+{
+    /// <summary>
+    /// The picker of the monitors a "fullscreen on selected monitors" session spans.
+    /// </summary>
+    public partial class MonitorsWindow : DpiWindow
+    {
+        private readonly MonitorsManager _manager;
+
+        public MonitorsWindow(MonitorsManager manager)
+        {
+            InitializeComponent();
+            _manager = manager;
+            DataContext = manager;
+        }
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            Hide();
+            if (!_manager.ApplySelection())
+            {
+                Show();
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ViewerApp
+{
+    public class TimeStampedEventArgs : EventArgs
+    {
+        public DateTime TimeStamp { get; set; } = DateTime.UtcNow;
+    }
+}
