@@ -42,6 +42,11 @@ namespace DcvWpf
         public string AuthToken { get; set; }
         public string ClientExtensionData { get; set; }
         public bool StartSeamless { get; set; }
+        public RendererType Renderer { get; set; }
+        public VideoDecoderType VideoDecoder { get; set; }
+        public ScalingMode ScalingMode { get; set; } = ScalingMode.NoScaling;
+        public Colorspace LosslessColorspace { get; set; }
+        public DisplayCodec EnabledCodecs { get; set; }
         public int ConnectTimeoutMs { get; set; } = 10000;
     }
 

@@ -20,7 +20,7 @@ namespace DcvWpf
 
     public enum IpVersion { AUTO, V4, V6 }
 
-    public enum RendererType { Auto, Software, Hardware, SOFTWARE = Software }
+    public enum RendererType { Auto, Software, Hardware }
 
     public enum VideoDecoderType { Auto, Software, D3D11VA, DXVA2 }
 
@@ -163,7 +163,8 @@ namespace DcvWpf
                 port = (uint)proxied.Port;
             }
 
-            Log(LogLevel.Info, null, "Connecting to {0}:{1} over {2}", host, port, configuration.Transport);
+            Log(LogLevel.Info, null, "Connecting to {0}:{1} over {2} (renderer {3}, decoder {4}, scaling {5}, lossless colorspace {6}, codecs {7})", host, port, configuration.Transport,
+                configuration.Renderer, configuration.VideoDecoder, configuration.ScalingMode, configuration.LosslessColorspace, configuration.EnabledCodecs);
             cancellationToken.ThrowIfCancellationRequested();
             bool reachable = configuration.Transport == TransportType.QUIC
                 ? await Reachability.QuicAsync(host, (int)port, configuration.IpVersion, null, false, configuration.ConnectTimeoutMs)

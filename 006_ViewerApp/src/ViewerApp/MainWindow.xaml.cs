@@ -262,7 +262,12 @@ namespace ViewerApp
                 SessionID = endpoint.SessionID,
                 AuthToken = endpoint.AuthToken,
                 ClientExtensionData = endpoint.ExtensionData,
-                StartSeamless = endpoint.StartSeamless
+                StartSeamless = endpoint.StartSeamless,
+                Renderer = ConfigurationManagerExtension.RendererTypeFromString(App.Configuration.RendererType),
+                VideoDecoder = App.Configuration.GetVideoDecoderType(),
+                ScalingMode = App.Configuration.GetScalingMode(),
+                LosslessColorspace = App.Configuration.GetLosslessColorspace(),
+                EnabledCodecs = App.Configuration.GetEnabledCodecs()
             };
         }
 

@@ -38,7 +38,7 @@ namespace ViewerApp
 		{
 			this.Dispatcher.Invoke(() =>
 			{
-				menuRightFleet.Header = "";
+				menuRightFleet.Header = Properties.Resources.ToolbarMoreHelp;
 				ToolbarEndSession.Visibility = Visibility.Visible;
 				ToolbarLogout.Visibility = Visibility.Collapsed;
 			});

@@ -16,9 +16,9 @@ namespace AppStream.Utils
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(AppStreamUtils));
 
-        // Portal and streaming hosts, as the SAML and extension-SSO checks name them.
+        // Portal and streaming hosts, as the SAML and extension-SSO checks name them (a portal may carry one label in front).
         private const string AppStreamDomainRegularExp =
-            @"\Aappstream2(?:-fips)?\.(?:[a-z0-9-]+\.)*(?:aws\.amazon\.com|amazonaws-us-gov\.com|sc2shome\.sgov\.gov|c2shome\.ic\.gov)\z";
+            @"\A(?:[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\.)?appstream2(?:-fips)?\.(?:[a-z0-9-]+\.)*(?:aws\.amazon\.com|amazonaws-us-gov\.com|sc2shome\.sgov\.gov|c2shome\.ic\.gov)\z";
 
         public static string GetClientVersion()
         {

@@ -1,7 +1,7 @@
 namespace AppStream.Utils
 {
     /// <summary>
-    /// The client OS version name; the detection is WorkSpacesApps.Windows.Common's, compiled in from 007 (see AppStream.csproj).
+    /// The client OS version name; the detection is WorkSpacesApps.Windows.Common's, in 007.
     /// </summary>
     public static class OsVersionInfo
     {

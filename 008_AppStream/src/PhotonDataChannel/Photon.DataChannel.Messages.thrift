@@ -34,9 +34,6 @@ enum ServerMessageType {
   GetUserLogonCertificates = 18
 }
 
-enum MessagesType {
-}
-
 enum StorageType {
   GOOGLE_DRIVE = 1,
   ONEDRIVE = 2

@@ -62,10 +62,12 @@ namespace Program.Tests.AppStream
         [Fact]
         public void ClientIdFile_IsWhereTheServiceReadsIt()
         {
-            var perUser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Amazon", "AppStreamClient");
-            Assert.Equal(Path.Combine(perUser, ".client_id"), Constants.ClientIdFilePath);
-            Assert.Equal(Path.Combine(perUser, "logs"), Constants.LogFileDir);
-            Assert.Equal(Path.Combine(perUser, "preferences"), Constants.UserPreferenceStoreDir);
+            var service = new WorkSpacesApps.Windows.Common.Settings.SettingsProvider(WorkSpacesApps.Windows.Common.Settings.SettingsProvider.Context.PerUser);
+            Assert.Equal(service.ClientIdFilePath, Constants.ClientIdFilePath);
+            Assert.Equal(service.LogFileDir, Constants.LogFileDir);
+            Assert.Equal(service.MetricsDir, Constants.MetricsDir);
+            Assert.Equal(service.CrashDumpDir, Constants.CrashDumpDir);
+            Assert.Equal(service.UserPreferenceFilePath, Path.Combine(Constants.UserPreferenceStoreDir, "user_preferences.json"));
         }
 
         [Fact]

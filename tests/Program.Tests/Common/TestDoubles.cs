@@ -93,6 +93,14 @@ namespace Program.Tests.Common
                     hierarchy.Root.AddAppender(Appender);
                     hierarchy.Configured = true;
                 }
+                // A Log4Net.config loaded by another assembly's start (the viewer's) makes metricsLogger non-additive.
+                var metricsLogger = (Logger)hierarchy.GetLogger("metricsLogger");
+                if (!metricsLogger.Appenders.Contains(Appender))
+                {
+                    metricsLogger.AddAppender(Appender);
+                }
+                metricsLogger.Additivity = false;
+                hierarchy.Root.Level = Level.All;
                 Appender.Clear();
             }
         }

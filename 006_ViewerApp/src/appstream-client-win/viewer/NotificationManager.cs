@@ -85,9 +85,9 @@ namespace ViewerApp
 
         public NotificationManager(IDcvConnection currentConnection)
         {
-            Window.DataContext = this;
             this.currentConnection = currentConnection;
             NotificationsList = new ObservableCollection<Notification>();
+            Window.DataContext = this;
             BindingOperations.EnableCollectionSynchronization(NotificationsList, sync);
             currentConnection.Printer.NewPrintJobArrived += Printer_PrintJobArrived;
             Notification idleTimeoutNotification = null;

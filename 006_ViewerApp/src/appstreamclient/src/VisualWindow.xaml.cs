@@ -10,7 +10,6 @@ using AppStream.Log;
 using Threading = System.Threading;
 using DataMessages = Photon.DataChannel.Messages;
 using Photon.DataChannel.Messages;
-using MessagesType = Photon.DataChannel.Messages.MessagesType;
 
 namespace ViewerApp
 {

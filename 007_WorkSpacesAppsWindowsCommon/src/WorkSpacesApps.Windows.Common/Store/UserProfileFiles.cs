@@ -19,9 +19,12 @@ namespace WorkSpacesApps.Windows.Common.Store
         // The per-user SettingsProvider files, relative to LocalApplicationData (<profile>\AppData\Local).
         private static readonly SettingsProvider PerUserSettings = new SettingsProvider(SettingsProvider.Context.PerUser);
 
-        internal static readonly string ClientIdFile = Path.GetRelativePath(LocalAppData, PerUserSettings.ClientIdFilePath);
+        internal static readonly string ClientIdFile = RelativeToLocalAppData(PerUserSettings.ClientIdFilePath);
 
-        internal static readonly string UserPreferenceFile = Path.GetRelativePath(LocalAppData, PerUserSettings.UserPreferenceFilePath);
+        internal static readonly string UserPreferenceFile = RelativeToLocalAppData(PerUserSettings.UserPreferenceFilePath);
+
+        // Where the account has no LocalApplicationData folder, the SettingsProvider paths are already relative.
+        private static string RelativeToLocalAppData(string path) => LocalAppData.Length == 0 ? path : Path.GetRelativePath(LocalAppData, path);
 
         /// <summary>
         /// Returns the current user's file if it exists, else the newest one at the same place in the profiles under the root, else null.

@@ -22,6 +22,7 @@ namespace ViewerApp
             Window = new MonitorsWindow(this);
             RefreshMonitors();
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OSDisplayChanged;
+            Window.Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OSDisplayChanged;
         }
 
         /// <summary>
