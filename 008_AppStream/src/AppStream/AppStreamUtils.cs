@@ -198,7 +198,7 @@ namespace AppStream.Utils
             var host = GetHostName(url);
             var response = await dnsQuery.QueryAsync(host, QueryType.TXT, QueryClass.IN, cancellationToken);
             var isTrusted = response.Answers.TxtRecords().SelectMany(record => record.Text)
-                .Any(text => IsValidAppStreamDomain(text.Contains("://") ? text.Trim() : Uri.UriSchemeHttps + "://" + text.Trim()));
+                .Any(text => IsValidAppStreamDomain(WithHttpsScheme(text)));
             if (isTrusted)
             {
                 TrustedDomains[host] = true;
@@ -215,13 +215,15 @@ namespace AppStream.Utils
                 return null;
             }
 
-            var text = url.Trim();
-            if (!text.Contains("://"))
-            {
-                text = Uri.UriSchemeHttps + "://" + text;
-            }
-
+            var text = WithHttpsScheme(url);
             return IsValidUrl(text) ? new Uri(text).IdnHost : null;
+        }
+
+        // A URL as typed, or a host name without a scheme, as an https URL.
+        private static string WithHttpsScheme(string text)
+        {
+            text = text.Trim();
+            return text.Contains("://") ? text : Uri.UriSchemeHttps + "://" + text;
         }
 
         public static void OpenUrlInLocalBrowserConsumeException(string url)

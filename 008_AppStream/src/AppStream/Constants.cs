@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using WorkSpacesApps.Windows.Common.Settings;
 
 namespace AppStream
 {
@@ -14,21 +15,22 @@ namespace AppStream
             AppBlockBuilder
         }
 
-        // Per-user paths: the same as WorkSpacesApps.Windows.Common.Settings.SettingsProvider (PerUser), the service reads these files.
-        public static readonly string AppDataLocalAmazonAppStreamClientPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Amazon", "AppStreamClient");
+        // Per-user paths: those of WorkSpacesApps.Windows.Common's SettingsProvider (PerUser), since the service reads these files.
+        private static readonly SettingsProvider PerUserSettings = new SettingsProvider(SettingsProvider.Context.PerUser);
 
-        public static readonly string ClientIdFilePath = Path.Combine(AppDataLocalAmazonAppStreamClientPath, ".client_id");
+        public static readonly string ClientIdFilePath = PerUserSettings.ClientIdFilePath;
+
+        public static readonly string AppDataLocalAmazonAppStreamClientPath = Path.GetDirectoryName(ClientIdFilePath);
 
         public static readonly string AppFirstRunFilePath = Path.Combine(AppDataLocalAmazonAppStreamClientPath, "first_run");
 
-        public static readonly string UserPreferenceStoreDir = Path.Combine(AppDataLocalAmazonAppStreamClientPath, "preferences");
+        public static readonly string UserPreferenceStoreDir = Path.GetDirectoryName(PerUserSettings.UserPreferenceFilePath);
 
-        public static readonly string LogFileDir = Path.Combine(AppDataLocalAmazonAppStreamClientPath, "logs");
+        public static readonly string LogFileDir = PerUserSettings.LogFileDir;
 
-        public static readonly string MetricsDir = Path.Combine(AppDataLocalAmazonAppStreamClientPath, "metrics");
+        public static readonly string MetricsDir = PerUserSettings.MetricsDir;
 
-        public static readonly string CrashDumpDir = Path.Combine(AppDataLocalAmazonAppStreamClientPath, "crash_dumps");
+        public static readonly string CrashDumpDir = PerUserSettings.CrashDumpDir;
 
         public static readonly string PerMachineAutoUpdaterFullPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
