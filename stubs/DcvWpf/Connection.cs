@@ -47,6 +47,7 @@ namespace DcvWpf
         public ScalingMode ScalingMode { get; set; } = ScalingMode.NoScaling;
         public Colorspace LosslessColorspace { get; set; }
         public DisplayCodec EnabledCodecs { get; set; }
+        public ISpinnerFactory SpinnerFactory { get; set; }
         public int ConnectTimeoutMs { get; set; } = 10000;
     }
 
@@ -106,7 +107,7 @@ namespace DcvWpf
         internal DcvConnection(DcvConfiguration configuration, SynchronizationContext context)
         {
             _context = context ?? UiContext.Find();
-            _display = new DisplayComponent(_input, Post, configuration.StartSeamless);
+            _display = new DisplayComponent(_input, Post, configuration.StartSeamless, configuration.SpinnerFactory);
             _info = new InformationComponent(configuration.Host, configuration.Transport == TransportType.QUIC ? TransportType.QUIC : TransportType.WebSockets);
             ClientExtensionData = configuration.ClientExtensionData;
         }

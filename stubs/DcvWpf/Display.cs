@@ -59,17 +59,28 @@ namespace DcvWpf
         {
             get
             {
-                if (Monitors == null || Monitors.Length == 0)
-                {
-                    return new Size(0, 0);
-                }
-                long left = Monitors.Min(m => (long)m.X), top = Monitors.Min(m => (long)m.Y);
-                long right = Monitors.Max(m => (long)m.X + m.Width), bottom = Monitors.Max(m => (long)m.Y + m.Height);
-                return new Size(right - left, bottom - top);
+                var (width, height) = Extent();
+                return new Size(width, height);
             }
         }
 
-        public override string ToString() => "[" + string.Join(", ", Monitors ?? Array.Empty<Monitor>()) + "]";
+        // The virtual size, in the form of the viewer's DisplayResolution ("1920 x 1080"), which its menu compares with.
+        public override string ToString()
+        {
+            var (width, height) = Extent();
+            return $"{width} x {height}";
+        }
+
+        private (long Width, long Height) Extent()
+        {
+            if (Monitors == null || Monitors.Length == 0)
+            {
+                return (0, 0);
+            }
+            long left = Monitors.Min(m => (long)m.X), top = Monitors.Min(m => (long)m.Y);
+            long right = Monitors.Max(m => (long)m.X + m.Width), bottom = Monitors.Max(m => (long)m.Y + m.Height);
+            return (right - left, bottom - top);
+        }
     }
 
     public struct DisplayConfiguration
@@ -148,7 +159,8 @@ namespace DcvWpf
 
         private readonly InputComponent _input;
         private readonly Action<Action> _post;
-        private readonly HashSet<object> _hookedContainers = new HashSet<object>();
+        private readonly ISpinnerFactory _spinnerFactory;
+        private readonly HashSet<ContentControl> _hookedContainers = new HashSet<ContentControl>();
         private DisplayStreamingStatus _streamingStatus = DisplayStreamingStatus.Setup;
         private MonitorsLayout _currentLayout = new MonitorsLayout(Array.Empty<Monitor>());
         private bool _isSeamlessWindowsActive;
@@ -156,11 +168,15 @@ namespace DcvWpf
         private uint _maxWidth;
         private uint _maxHeight;
 
-        internal DisplayComponent(InputComponent input, Action<Action> post, bool startSeamless)
+        // Like a server's answer to a layout request, the new layout applies a moment later.
+        private const int LayoutAnswerDelayMs = 250;
+
+        internal DisplayComponent(InputComponent input, Action<Action> post, bool startSeamless, ISpinnerFactory spinnerFactory)
         {
             _input = input;
             _post = post;
             _isSeamlessWindowsActive = startSeamless;
+            _spinnerFactory = spinnerFactory;
         }
 
         public DisplayStreamingStatus StreamingStatus { get => _streamingStatus; private set => Set(ref _streamingStatus, value); }
@@ -202,8 +218,10 @@ namespace DcvWpf
                 .Select(m => new Monitor(m.Name, _maxWidth == 0 ? m.Width : Math.Min(m.Width, _maxWidth), _maxHeight == 0 ? m.Height : Math.Min(m.Height, _maxHeight), m.X, m.Y, m.IsPrimary, m.Dpi))
                 .ToArray());
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _post(() =>
+            _post(() => ShowSpinners(_spinnerFactory == null ? null : _spinnerFactory.CreateResizeSpinner));
+            Task.Delay(LayoutAnswerDelayMs).ContinueWith(_ => _post(() =>
             {
+                ShowSpinners(null);
                 if (StreamingStatus == DisplayStreamingStatus.Active)
                 {
                     CurrentLayout = applied;
@@ -213,7 +231,7 @@ namespace DcvWpf
                 {
                     done.SetException(new InvalidOperationException("The stream is not active"));
                 }
-            });
+            }), TaskScheduler.Default);
             return done.Task;
         }
 
@@ -231,6 +249,10 @@ namespace DcvWpf
                 if (_hookedContainers.Add(container))
                 {
                     container.PreviewKeyDown += OnContainerKeyDown;
+                    if (StreamingStatus != DisplayStreamingStatus.Active && _spinnerFactory != null)
+                    {
+                        container.Content = _spinnerFactory.CreateStartUpSpinner();
+                    }
                 }
             }
         }
@@ -257,6 +279,7 @@ namespace DcvWpf
 
         internal void Start()
         {
+            ShowSpinners(null);
             StreamingStatus = DisplayStreamingStatus.Active;
             if (CurrentLayout.Monitors.Length == 0)
             {
@@ -268,6 +291,15 @@ namespace DcvWpf
         {
             StreamingStatus = DisplayStreamingStatus.Setup;
             IsPaused = false;
+        }
+
+        // Shows a new spinner in each rendering container, or clears them; there are no frames to show instead.
+        private void ShowSpinners(Func<UserControl> createSpinner)
+        {
+            foreach (var container in _hookedContainers)
+            {
+                container.Content = createSpinner?.Invoke();
+            }
         }
 
         private void OnContainerKeyDown(object sender, KeyEventArgs e)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 using AppStream;
 using AppStream.Api;
@@ -239,6 +240,8 @@ namespace ViewerApp
                 InSession.Visibility = Visibility.Visible;
 
                 StartSessionAuthentication();
+                // Single-window mode streams into the main container; the session syncs others as it opens them.
+                connection.Display.SyncRenderingContainers(new ContentControl[] { InSession.DcvStreamingContainer });
                 await _session.Show(connection);
             }
             catch (Exception e)
@@ -263,6 +266,7 @@ namespace ViewerApp
                 AuthToken = endpoint.AuthToken,
                 ClientExtensionData = endpoint.ExtensionData,
                 StartSeamless = endpoint.StartSeamless,
+                SpinnerFactory = SpinnerFactory,
                 Renderer = ConfigurationManagerExtension.RendererTypeFromString(App.Configuration.RendererType),
                 VideoDecoder = App.Configuration.GetVideoDecoderType(),
                 ScalingMode = App.Configuration.GetScalingMode(),
@@ -293,7 +297,7 @@ namespace ViewerApp
 
         private void OnConnectFailed(ConnectionFailureReason failureReason)
         {
-            if (failureReason == ConnectionFailureReason.AuthenticationFailed && !_remintRequested)
+            if (failureReason == ConnectionFailureReason.AuthenticationFailed && !_remintRequested && AppStreamClientMetadataFactory.CanReconnect)
             {
                 Log.Info("Authentication failed, re-minting the session's token");
                 _remintRequested = true;
@@ -301,6 +305,11 @@ namespace ViewerApp
                 return;
             }
 
+            ShowConnectionErrorAndGoHome();
+        }
+
+        private void ShowConnectionErrorAndGoHome()
+        {
             new SingleButtonDialog
             {
                 Title = AppStream.Properties.Resources.ConnectionErrorDialogTitle,
@@ -381,6 +390,11 @@ namespace ViewerApp
             _disconnectRequested = false;
             if (!requested && e.DisconnectionReason == DisconnectionReason.AuthenticationFailed && !_remintRequested)
             {
+                if (!AppStreamClientMetadataFactory.CanReconnect)
+                {
+                    ShowConnectionErrorAndGoHome();
+                    return;
+                }
                 Log.Info("Session authentication expired, re-minting the session's token");
                 _remintRequested = true;
                 PreSession.RemintCurrentSession();
@@ -404,6 +418,12 @@ namespace ViewerApp
 
         private void PromptReconnect()
         {
+            if (!AppStreamClientMetadataFactory.CanReconnect)
+            {
+                ShowConnectionErrorAndGoHome();
+                return;
+            }
+
             var owner = GetDialogOwner();
             bool? reconnect = new SingleButtonDialog
             {

@@ -22,8 +22,8 @@ namespace ViewerApp
             InitializeComponent();
             BindingOperations.EnableCollectionSynchronization(usb.Devices, sync);
             usb.Devices.CollectionChanged += DevicesWindow_CollectionChanged;
-            DataContext = this;
             Usb = usb;
+            DataContext = this;
             LoadAutoSharedUsbDevices();
           }
 

@@ -97,6 +97,14 @@ namespace AppStream.Model
         public static StartCatalogRequest StartCatalogRequest { get; set; }
 
         /// <summary>
+        /// If the current session can be reconnected or re-minted: builder sessions reload their reconnect endpoint,
+        /// native-catalog sessions launch again through the app launcher
+        /// </summary>
+        public static bool CanReconnect => _startStreamingRequest?.IsImageBuilder == true
+                                           || _startStreamingRequest?.IsAppBlockBuilder == true
+                                           || StartCatalogRequest != null;
+
+        /// <summary>
         /// User settings for User Session
         /// </summary>
         public static UserSettings.UserSettings UserSettings

@@ -49,6 +49,11 @@ namespace ViewerApp
             return true;
         }
 
+        internal void CancelSelection()
+        {
+            _session.OnSelectedMonitorsCancelled();
+        }
+
         private void RefreshMonitors()
         {
             var previouslySelected = new HashSet<string>(Monitors.Where(m => m.IsSelected).Select(m => m.Monitor.Name));

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 
 namespace ViewerApp
@@ -14,6 +15,16 @@ namespace ViewerApp
             InitializeComponent();
             _manager = manager;
             DataContext = manager;
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            // DpiWindow hides the picker rather than closing it; closed this way, no monitors were chosen.
+            if (e.Cancel)
+            {
+                _manager.CancelSelection();
+            }
         }
 
         private void OkButton_Click(object sender, RoutedEventArgs e)

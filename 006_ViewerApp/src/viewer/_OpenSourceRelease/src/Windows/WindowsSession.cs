@@ -2694,6 +2694,22 @@ namespace ViewerApp
         /// Show a window on each selected monitor and go to true fullscreen.
         /// Called as a result of Toolbar UI action.
         /// </summary>
+        /// <summary>
+        /// Called when the monitor picker is closed without a choice: the session returns to windowed.
+        /// </summary>
+        public void OnSelectedMonitorsCancelled()
+        {
+            logger.Info("Monitor picker closed without a choice, returning to windowed");
+            pendingSelectedMonitorsUserRequest = false;
+            if (IsFullScreen)
+            {
+                FullScreen(FullScreenState.Windowed);
+                return;
+            }
+            this.currentFullScreenState = FullScreenState.Windowed;
+            StaticResolutionsVisibility = Visibility.Visible;
+        }
+
         public void OnSelectedMonitors(List<MonitorWrapper> layout, FullScreenState fullscreenState)
         {
             logger.Info($"Selected monitors layout: {string.Join(",", layout)}");
