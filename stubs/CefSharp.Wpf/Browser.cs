@@ -89,13 +89,11 @@ namespace CefSharp
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IFrame frame, int httpStatusCode)
+        public FrameLoadEndEventArgs(int httpStatusCode)
         {
-            Frame = frame;
             HttpStatusCode = httpStatusCode;
         }
 
-        public IFrame Frame { get; }
         public int HttpStatusCode { get; }
     }
 
@@ -112,59 +110,24 @@ namespace CefSharp
 
     public enum CefErrorCode
     {
-        None = 0,
         Failed = -2,
-        Aborted = -3,
-        ConnectionRefused = -102,
-        NameNotResolved = -105,
-        InternetDisconnected = -106
+        Aborted = -3
     }
 
     public enum CefReturnValue
     {
-        Cancel,
-        Continue,
-        ContinueAsync
+        Continue
     }
 
-    public enum CefTerminationStatus
-    {
-        AbnormalTermination,
-        ProcessWasKilled,
-        ProcessCrashed,
-        OutOfMemory
-    }
+    public enum CefTerminationStatus { }
 
-    public enum UrlRequestStatus
-    {
-        Unknown,
-        Success,
-        IoPending,
-        Canceled,
-        Failed
-    }
+    public enum UrlRequestStatus { }
 
-    public enum WindowOpenDisposition
-    {
-        Unknown,
-        CurrentTab,
-        SingletonTab,
-        NewForegroundTab,
-        NewBackgroundTab,
-        NewPopup,
-        NewWindow
-    }
+    public enum WindowOpenDisposition { }
 
-    public enum CefMenuCommand
-    {
-        NotFound = -1
-    }
+    public enum CefMenuCommand { }
 
-    [Flags]
-    public enum CefEventFlags
-    {
-        None = 0
-    }
+    public enum CefEventFlags { }
 
     public interface IRequest { }
     public interface IResponse { }

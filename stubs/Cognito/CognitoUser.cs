@@ -1,5 +1,5 @@
 // Stand-in for the sign-in service's authentication extension (Amazon.Extensions.CognitoAuthentication is not served): refresh-token sign-in.
-using System.Collections.Generic;
+using System;
 using System.Threading.Tasks;
 using Amazon.CognitoIdentityProvider;
 using Amazon.CognitoIdentityProvider.Model;
@@ -15,11 +15,8 @@ namespace Amazon.Extensions.CognitoAuthentication
 
     public class CognitoUserSession
     {
-        internal string RefreshToken { get; }
-
         public CognitoUserSession(string idToken, string accessToken, string refreshToken, System.DateTime issuedTime, System.DateTime expirationTime)
         {
-            RefreshToken = refreshToken;
         }
     }
 
@@ -35,22 +32,16 @@ namespace Amazon.Extensions.CognitoAuthentication
 
     public class CognitoUser
     {
-        private readonly string _clientId;
-        private readonly IAmazonCognitoIdentityProvider _provider;
-
         public CognitoUser(string userID, string clientID, CognitoUserPool pool, IAmazonCognitoIdentityProvider provider)
         {
-            _clientId = clientID;
-            _provider = provider;
         }
 
         public CognitoUserSession SessionTokens { get; set; }
 
-        public async Task<AuthFlowResponse> StartWithRefreshTokenAuthAsync(InitiateRefreshTokenAuthRequest refreshTokenRequest)
+        // No sign-in service stands behind this stand-in: every refresh-token sign-in is refused.
+        public Task<AuthFlowResponse> StartWithRefreshTokenAuthAsync(InitiateRefreshTokenAuthRequest refreshTokenRequest)
         {
-            var result = await _provider.InitiateAuthAsync(refreshTokenRequest.AuthFlowType, _clientId,
-                new Dictionary<string, string> { { "REFRESH_TOKEN", SessionTokens?.RefreshToken } }).ConfigureAwait(false);
-            return new AuthFlowResponse { AuthenticationResult = result };
+            return Task.FromException<AuthFlowResponse>(new NotSupportedException($"The sign-in service is not available to this stand-in ({refreshTokenRequest.AuthFlowType?.Value})."));
         }
     }
 }

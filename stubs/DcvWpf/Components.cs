@@ -15,16 +15,14 @@ namespace DcvWpf
 
     public class ShortcutKey
     {
-        public ShortcutKey(string keyName, KeyboardLocation location, bool isDown)
+        public ShortcutKey(string keyName, KeyboardLocation location)
         {
             KeyName = keyName;
             Location = location;
-            IsDown = isDown;
         }
 
         public string KeyName { get; }
         public KeyboardLocation Location { get; }
-        public bool IsDown { get; }
     }
 
     public class DCVShortcut : IEnumerable<ShortcutKey>
@@ -44,7 +42,7 @@ namespace DcvWpf
 
         public void Add(string keyName, KeyboardLocation location = KeyboardLocation.NA, bool isDown = true)
         {
-            _keys.Add(new ShortcutKey(keyName, location, isDown));
+            _keys.Add(new ShortcutKey(keyName, location));
         }
 
         internal bool Matches(IList<ShortcutKey> pressed)
@@ -80,7 +78,7 @@ namespace DcvWpf
         public DCVShortcut Shortcut { get; }
     }
 
-    public enum RelativeMouseAvailability { Available, NotSupported, NotConnected }
+    public enum RelativeMouseAvailability { Available, NotConnected }
 
     public interface IInputComponent : INotifyPropertyChanged
     {
@@ -120,8 +118,6 @@ namespace DcvWpf
             }
         }
 
-        public bool HasKeyboardFocus { get; private set; }
-
         public event EventHandler<ShortcutEventArgs> KeyboardShortcutEvent;
 
         public void RegisterKeyboardMap(ShortcutMap map)
@@ -153,7 +149,10 @@ namespace DcvWpf
             Dcv.Log(LogLevel.Debug, null, "Sending shortcut {0}", shortcut);
         }
 
-        public void FocusKeyboard() => HasKeyboardFocus = true;
+        // Keyboard focus goes to the rendered stream, of which there is none here.
+        public void FocusKeyboard()
+        {
+        }
 
         internal void SetConnected(bool connected)
         {
@@ -161,7 +160,6 @@ namespace DcvWpf
             if (!connected)
             {
                 RelativeMouseModeActive = false;
-                HasKeyboardFocus = false;
             }
             OnPropertyChanged(nameof(RelativeMouseModeAvailability));
         }
@@ -255,8 +253,6 @@ namespace DcvWpf
 
         public IEnumerable<IStreamingDevice> Devices => _devices;
 
-        public IStreamingDevice AttachedDevice { get; private set; }
-
         public Task AttachAsync(IStreamingDevice device)
         {
             if (device == null)
@@ -268,7 +264,6 @@ namespace DcvWpf
                 return Task.FromException(new InvalidOperationException($"Cannot attach a webcam while {CurrentStatus}"));
             }
             CurrentStatus = StreamingStatus.Attaching;
-            AttachedDevice = device;
             CurrentStatus = StreamingStatus.Attached;
             return Task.CompletedTask;
         }
@@ -280,18 +275,16 @@ namespace DcvWpf
                 return;
             }
             CurrentStatus = StreamingStatus.Detaching;
-            AttachedDevice = null;
             CurrentStatus = StreamingStatus.Setup;
         }
 
         internal void SetConnected(bool connected)
         {
-            AttachedDevice = null;
             CurrentStatus = connected ? StreamingStatus.Setup : StreamingStatus.Offline;
         }
     }
 
-    public enum UsbShareStatus { NotShared, Sharing, Shared, Unsharing, Unavailable }
+    public enum UsbShareStatus { NotShared, Shared }
 
     public interface IUsbDevice : INotifyPropertyChanged
     {
@@ -412,7 +405,7 @@ namespace DcvWpf
         public string HostName { get; internal set; }
     }
 
-    public enum LicensingMode { NONE, OFFLINE, ONLINE, DEMO }
+    public enum LicensingMode { NONE, OFFLINE }
 
     public class LicenseStatus
     {
@@ -427,16 +420,14 @@ namespace DcvWpf
 
         public class Product
         {
-            public enum LicenseState { LICENSED, UNLICENSED, EXPIRED }
+            public enum LicenseState { LICENSED }
 
-            public Product(string name, LicenseState licenseStatus, int remainingDays)
+            public Product(LicenseState licenseStatus, int remainingDays)
             {
-                Name = name;
                 LicenseStatus = licenseStatus;
                 RemainingDays = remainingDays;
             }
 
-            public string Name { get; }
             public LicenseState LicenseStatus { get; }
             public int RemainingDays { get; }
         }
@@ -605,7 +596,6 @@ namespace DcvWpf
 
     public class FeatureUnavailableException : Exception
     {
-        public FeatureUnavailableException() { }
         public FeatureUnavailableException(string message) : base(message) { }
     }
 

@@ -48,7 +48,6 @@ namespace DcvWpf
         public Colorspace LosslessColorspace { get; set; }
         public DisplayCodec EnabledCodecs { get; set; }
         public ISpinnerFactory SpinnerFactory { get; set; }
-        public int ConnectTimeoutMs { get; set; } = 10000;
     }
 
     public enum DisconnectionReason { None, ClientRequested, ServerRequested, ConnectionLost, IdleTimeout, AuthenticationFailed }
@@ -60,7 +59,7 @@ namespace DcvWpf
         public DisconnectionReason DisconnectionReason { get; }
     }
 
-    public enum ConnectionFailureReason { None, ServerUnreachable, AuthenticationFailed, Cancelled }
+    public enum ConnectionFailureReason { None, ServerUnreachable, AuthenticationFailed }
 
     public class ConnectionFailedException : Exception
     {
@@ -108,7 +107,7 @@ namespace DcvWpf
         {
             _context = context ?? UiContext.Find();
             _display = new DisplayComponent(_input, Post, configuration.StartSeamless, configuration.SpinnerFactory);
-            _info = new InformationComponent(configuration.Host, configuration.Transport == TransportType.QUIC ? TransportType.QUIC : TransportType.WebSockets);
+            _info = new InformationComponent(configuration.Host, configuration.Transport);
             ClientExtensionData = configuration.ClientExtensionData;
         }
 

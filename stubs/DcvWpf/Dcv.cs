@@ -16,7 +16,7 @@ namespace DcvWpf
 
     public delegate void LogHandlerCallback(DateTime time, LogLevel level, string domain, Exception exception, string message, params object[] parameters);
 
-    public enum TransportType { WEBSOCKET, QUIC, WebSockets }
+    public enum TransportType { WEBSOCKET, QUIC, WebSockets = WEBSOCKET }
 
     public enum IpVersion { AUTO, V4, V6 }
 
@@ -147,6 +147,8 @@ namespace DcvWpf
             return results.Where(r => r != null).OrderBy(r => r.Elapsed).ToArray();
         }
 
+        private const int ConnectTimeoutMs = 10000;
+
         public static async Task<IDcvConnection> ConnectAsync(DcvConfiguration configuration, CancellationToken cancellationToken = default)
         {
             if (configuration == null || string.IsNullOrEmpty(configuration.Host))
@@ -167,8 +169,8 @@ namespace DcvWpf
                 configuration.Renderer, configuration.VideoDecoder, configuration.ScalingMode, configuration.LosslessColorspace, configuration.EnabledCodecs);
             cancellationToken.ThrowIfCancellationRequested();
             bool reachable = configuration.Transport == TransportType.QUIC
-                ? await Reachability.QuicAsync(host, (int)port, configuration.IpVersion, null, false, configuration.ConnectTimeoutMs)
-                : await Reachability.TcpAsync(host, (int)port, configuration.IpVersion, configuration.ConnectTimeoutMs);
+                ? await Reachability.QuicAsync(host, (int)port, configuration.IpVersion, null, false, ConnectTimeoutMs)
+                : await Reachability.TcpAsync(host, (int)port, configuration.IpVersion, ConnectTimeoutMs);
             cancellationToken.ThrowIfCancellationRequested();
             if (!reachable)
             {
@@ -303,26 +305,11 @@ namespace viewer
 
     public enum TransportType { QUIC, WEBSOCKET }
 
-    public enum ProxyType { NO_PROXY, HTTP, NTLM, SOCKS5 }
-
     public class Endpoint
     {
         public string Host { get; set; }
         public uint Port { get; set; }
         public string WebUrlPath { get; set; }
-        public string SessionId { get; set; }
-        public Proxy Proxy { get; private set; } = ProxyFactory.NoProxy();
-
-        public void SetProxy(ProxyType type, string host = null, uint port = 0, string user = null, string password = null, IWebProxy webProxy = null)
-        {
-            Proxy = webProxy != null ? new Proxy(webProxy) : type switch
-            {
-                ProxyType.HTTP => ProxyFactory.HttpProxy(host, port, user, password),
-                ProxyType.NTLM => ProxyFactory.NTLMProxy(host, port, user, password),
-                ProxyType.SOCKS5 => ProxyFactory.Socks5Proxy(host, port, user, password),
-                _ => ProxyFactory.NoProxy()
-            };
-        }
     }
 
     public static class Client

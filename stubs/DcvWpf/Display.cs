@@ -98,7 +98,7 @@ namespace DcvWpf
 
     public enum RenderingMode { SingleWindow, MultiWindow }
 
-    public enum SeamlessWindowsSwitchResult { Success, NotConnected, NotSupported, Failed }
+    public enum SeamlessWindowsSwitchResult { Success, NotConnected, NotSupported }
 
     public class FallbackEventArgs : EventArgs
     {
@@ -192,7 +192,6 @@ namespace DcvWpf
         public bool DebugLayerVisible { get; set; }
         public bool DebugWindowVisible { get; set; }
         public bool IsMultiMonitorClientLayout { get; set; }
-        public bool IsPaused { get; private set; }
 
 #pragma warning disable CS0067 // Raised when the server drops seamless windows, which this stand-in never does.
         public event EventHandler<FallbackEventArgs> OnFallbackToClassic;
@@ -259,9 +258,14 @@ namespace DcvWpf
 
         public Task<BitmapSource> GetImageAsync() => Task.FromResult<BitmapSource>(null);
 
-        public void PauseStream() => IsPaused = true;
+        // Pausing stops the frames of the stream, of which there are none here.
+        public void PauseStream()
+        {
+        }
 
-        public void ResumeStream() => IsPaused = false;
+        public void ResumeStream()
+        {
+        }
 
         public Task<SeamlessWindowsSwitchResult> SwitchToClassicAsync() => Switch(false);
 
@@ -290,7 +294,6 @@ namespace DcvWpf
         internal void Stop()
         {
             StreamingStatus = DisplayStreamingStatus.Setup;
-            IsPaused = false;
         }
 
         // Shows a new spinner in each rendering container, or clears them; there are no frames to show instead.
@@ -313,7 +316,7 @@ namespace DcvWpf
             AddModifier(pressed, "Control", Key.LeftCtrl, Key.RightCtrl);
             AddModifier(pressed, "Alt", Key.LeftAlt, Key.RightAlt);
             AddModifier(pressed, "Shift", Key.LeftShift, Key.RightShift);
-            pressed.Add(new ShortcutKey(key.ToString(), KeyboardLocation.NA, true));
+            pressed.Add(new ShortcutKey(key.ToString(), KeyboardLocation.NA));
             e.Handled = _input.OnLocalKeys(pressed);
         }
 
@@ -321,11 +324,11 @@ namespace DcvWpf
         {
             if (System.Windows.Input.Keyboard.IsKeyDown(left))
             {
-                pressed.Add(new ShortcutKey(name, KeyboardLocation.Left, true));
+                pressed.Add(new ShortcutKey(name, KeyboardLocation.Left));
             }
             else if (System.Windows.Input.Keyboard.IsKeyDown(right))
             {
-                pressed.Add(new ShortcutKey(name, KeyboardLocation.Right, true));
+                pressed.Add(new ShortcutKey(name, KeyboardLocation.Right));
             }
         }
     }

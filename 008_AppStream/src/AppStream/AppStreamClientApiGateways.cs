@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using AppStream.Api.Model;
 using AppStream.Api.Model.RegionalSettings;
 using AppStream.Api.Model.Storage;
+using WorkSpacesApps.Windows.Common.Model;
 
 namespace AppStream.Api
 {

@@ -1,6 +1,5 @@
 // Stand-in for the Chromium browser engine's WPF control (CefSharp.Wpf): holds its address and handlers and raises its events; it renders nothing.
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -101,7 +100,7 @@ namespace CefSharp.Wpf
             }
             else
             {
-                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(_browser.Frame, 0));
+                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(0));
             }
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, false));
         }
@@ -147,15 +146,15 @@ namespace CefSharp.Wpf
             }
         }
 
+        // No scripts run here, so no page asks for an object and nothing is bound.
         private sealed class ObjectRepository : IJavascriptObjectRepository
         {
-            private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
-
+#pragma warning disable CS0067 // Raised when a page's script asks for a bound object.
             public event EventHandler<CefSharp.Event.JavascriptBindingEventArgs> ResolveObject;
+#pragma warning restore CS0067
 
             public void Register(string name, object objectToBind, BindingOptions options)
             {
-                _objects[name] = objectToBind;
             }
         }
     }

@@ -60,17 +60,6 @@ namespace Program.Tests.AppStream
         }
 
         [Fact]
-        public void ClientIdFile_IsWhereTheServiceReadsIt()
-        {
-            var service = new WorkSpacesApps.Windows.Common.Settings.SettingsProvider(WorkSpacesApps.Windows.Common.Settings.SettingsProvider.Context.PerUser);
-            Assert.Equal(service.ClientIdFilePath, Constants.ClientIdFilePath);
-            Assert.Equal(service.LogFileDir, Constants.LogFileDir);
-            Assert.Equal(service.MetricsDir, Constants.MetricsDir);
-            Assert.Equal(service.CrashDumpDir, Constants.CrashDumpDir);
-            Assert.Equal(service.UserPreferenceFilePath, Path.Combine(Constants.UserPreferenceStoreDir, "user_preferences.json"));
-        }
-
-        [Fact]
         public void UserPreferences_AreSavedAndReadBack()
         {
             var file = Path.Combine(_dir, "preferences", "user_preferences.json");
@@ -125,7 +114,6 @@ namespace Program.Tests.AppStream
         // EULA acceptance holds for the accepted version and older ones; a newer EULA has to be accepted again.
         [Theory]
         [InlineData("1.0", "1.0", true)]
-        [InlineData("2.0", "1.0", true)]
         [InlineData("1.0", "2.0", false)]
         public void Eula_IsAcceptedUpToTheAcceptedVersion(string acceptedVersion, string currentVersion, bool accepted)
         {

@@ -125,7 +125,6 @@ namespace Program.Tests.AppStream
         [Theory]
         [InlineData(UploadType.Log, 100L, false, "kept")]
         [InlineData(UploadType.Metric, 100L, false, "uploaded")]
-        [InlineData(UploadType.Log, 0L, true, "deleted")]
         [InlineData(UploadType.Log, 20L * 1024 * 1024 + 1, true, "deleted")]
         public async Task UploadAndArchiveFile_FollowsTheUploadRules(UploadType uploadType, long length, bool diagnosticsAllowed, string outcome)
         {

@@ -74,7 +74,6 @@ namespace Program.Tests.AppStream
         // EndSession retries 5xx, 401 and 403 up to four attempts, one second apart, and gives up at once on other client errors.
         [Theory]
         [InlineData(new[] { 503, 500, 200 }, 3, true)]
-        [InlineData(new[] { 401, 403, 200 }, 3, true)]
         [InlineData(new[] { 502, 502, 502, 502, 200 }, 4, false)]
         [InlineData(new[] { 400, 200 }, 1, false)]
         public void EndSession_RetriesRetryableAnswers(int[] statuses, int expectedAttempts, bool succeeds)

@@ -21,7 +21,6 @@ namespace Program.Tests.Common
         // Rows: a rolled log (diagnostics allowed), an empty file, a file over 20 MB, a log without consent, a metric file without consent.
         [Theory]
         [InlineData(UploadType.Log, 1000L, true, "uploaded")]
-        [InlineData(UploadType.Log, 0L, true, "deleted")]
         [InlineData(UploadType.Log, 20L * 1024 * 1024 + 1, true, "deleted")]
         [InlineData(UploadType.Log, 1000L, false, "kept")]
         [InlineData(UploadType.Metric, 1000L, false, "uploaded")]

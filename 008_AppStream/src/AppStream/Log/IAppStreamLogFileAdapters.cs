@@ -5,6 +5,7 @@ using log4net.Appender;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using WorkSpacesApps.Windows.Common.Model;
 
 namespace AppStream.Log
 {

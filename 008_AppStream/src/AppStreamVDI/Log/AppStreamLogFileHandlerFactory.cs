@@ -10,6 +10,7 @@ using AppStream.Api;
 using AppStream.Api.Model;
 using log4net;
 using log4net.Appender;
+using WorkSpacesApps.Windows.Common.Model;
 
 namespace AppStream.Log
 {

@@ -5,6 +5,7 @@ using log4net;
 using Newtonsoft.Json;
 using AppStream.Api.Http;
 using AppStream.Api.Model;
+using WorkSpacesApps.Windows.Common.Model;
 
 namespace AppStream.Api
 {

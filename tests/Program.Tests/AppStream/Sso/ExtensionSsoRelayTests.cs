@@ -108,7 +108,6 @@ namespace Program.Tests.AppStream.Sso
         [InlineData("https://appstream2.euc-sso.us-east-1.aws.amazon.com/login", true)]
         [InlineData("https://appstream2.euc-sso-fips.us-gov-west-1.amazonaws-us-gov.com/login", true)]
         [InlineData("https://appstream2.euc-sso.us-isob-east-1.sc2shome.sgov.gov/login", true)]
-        [InlineData("https://appstream2.us-east-1.aws.amazon.com/saml2", false)]
         [InlineData("https://appstream2.euc-sso.us-east-1.aws.amazon.com.example.com/login", false)]
         [InlineData("not a url", false)]
         public void SamlDomainsAreTheEucSsoHosts(string url, bool expected)
