@@ -217,12 +217,18 @@ namespace DcvWpf
                 .Select(m => new Monitor(m.Name, _maxWidth == 0 ? m.Width : Math.Min(m.Width, _maxWidth), _maxHeight == 0 ? m.Height : Math.Min(m.Height, _maxHeight), m.X, m.Y, m.IsPrimary, m.Dpi))
                 .ToArray());
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _post(() => ShowSpinners(_spinnerFactory == null ? null : _spinnerFactory.CreateResizeSpinner));
-            Task.Delay(LayoutAnswerDelayMs).ContinueWith(_ => _post(() =>
+            _post(() =>
             {
-                ShowSpinners(null);
                 if (StreamingStatus == DisplayStreamingStatus.Active)
                 {
+                    ShowSpinners(_spinnerFactory == null ? null : _spinnerFactory.CreateResizeSpinner);
+                }
+            });
+            Task.Delay(LayoutAnswerDelayMs).ContinueWith(_ => _post(() =>
+            {
+                if (StreamingStatus == DisplayStreamingStatus.Active)
+                {
+                    ShowSpinners(null);
                     CurrentLayout = applied;
                     done.SetResult(true);
                 }
@@ -294,6 +300,16 @@ namespace DcvWpf
         internal void Stop()
         {
             StreamingStatus = DisplayStreamingStatus.Setup;
+            // A closed connection lets go of the app's rendering containers.
+            _post(() =>
+            {
+                ShowSpinners(null);
+                foreach (var container in _hookedContainers)
+                {
+                    container.PreviewKeyDown -= OnContainerKeyDown;
+                }
+                _hookedContainers.Clear();
+            });
         }
 
         // Shows a new spinner in each rendering container, or clears them; there are no frames to show instead.
