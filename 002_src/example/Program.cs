@@ -5,21 +5,14 @@ namespace WAdapter.Example
     /// Creates a TokenProvider from the token given, prints it, sets a new one and prints each change notification.
     public static class Program
     {
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
-            if (args.Length != 1)
-            {
-                Console.Error.WriteLine("usage: WAdapter.Example <token>");
-                return 2;
-            }
-
             using (var provider = new TokenProvider(args[0]))
             {
                 Console.WriteLine($"Token: {provider.AuthenticationToken}");
                 provider.PropertyChanged += (sender, e) => Console.WriteLine($"{e.PropertyName} changed: {provider.AuthenticationToken}");
                 provider.AuthenticationToken = "second-token";
             }
-            return 0;
         }
     }
 }

@@ -422,12 +422,6 @@ namespace DcvWpf
         {
             public enum LicenseState { LICENSED }
 
-            public Product(LicenseState licenseStatus, int remainingDays)
-            {
-                LicenseStatus = licenseStatus;
-                RemainingDays = remainingDays;
-            }
-
             public LicenseState LicenseStatus { get; }
             public int RemainingDays { get; }
         }

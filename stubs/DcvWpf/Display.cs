@@ -21,8 +21,6 @@ namespace DcvWpf
         public Scaling(ScalingMode mode) { Mode = mode; }
 
         public ScalingMode Mode { get; }
-
-        public override string ToString() => Mode.ToString();
     }
 
     public class Monitor
@@ -102,8 +100,6 @@ namespace DcvWpf
 
     public class FallbackEventArgs : EventArgs
     {
-        public FallbackEventArgs(SeamlessWindowsSwitchResult reason) { Reason = reason; }
-
         public SeamlessWindowsSwitchResult Reason { get; }
     }
 

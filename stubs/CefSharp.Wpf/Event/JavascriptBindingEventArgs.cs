@@ -5,12 +5,6 @@ namespace CefSharp.Event
 {
     public class JavascriptBindingEventArgs : EventArgs
     {
-        public JavascriptBindingEventArgs(IJavascriptObjectRepository objectRepository, string objectName)
-        {
-            ObjectRepository = objectRepository;
-            ObjectName = objectName;
-        }
-
         public IJavascriptObjectRepository ObjectRepository { get; }
         public string ObjectName { get; }
     }

@@ -18,7 +18,7 @@ namespace Program.Tests.Common
         private const string ClientId = "0b7f8e52-3c1d-4f6a-a2b9-7d5e4c3b2a10";
 
         // What CustomRollingFileAppender does when a file rolls, against a loopback insights API and S3.
-        // Rows: a rolled log (diagnostics allowed), an empty file, a file over 20 MB, a log without consent, a metric file without consent.
+        // Rows: a rolled log (diagnostics allowed), a file over 20 MB, a log without consent, a metric file without consent.
         [Theory]
         [InlineData(UploadType.Log, 1000L, true, "uploaded")]
         [InlineData(UploadType.Log, 20L * 1024 * 1024 + 1, true, "deleted")]

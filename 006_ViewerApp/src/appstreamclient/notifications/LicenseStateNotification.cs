@@ -11,22 +11,25 @@ namespace ViewerApp
 		public bool IsError { get; }
 
 		public LicenseStateNotification(LicenseStatus licenseStatus, bool unlicensed, LicenseStatus.Product expiringProduct)
-			: base(GetMessage(licenseStatus, unlicensed, expiringProduct), true, "License.")
+			: base(null, false, "License.")
 		{
 			IsError = unlicensed;
-		}
-
-		private static string GetMessage(LicenseStatus licenseStatus, bool unlicensed, LicenseStatus.Product expiringProduct)
-		{
 			if (unlicensed)
 			{
-				return "The streaming server is not licensed.";
+				Message = "The streaming server is not licensed.";
 			}
-			if (expiringProduct != null)
+			else if (expiringProduct != null)
 			{
-				return $"The streaming server license expires in {expiringProduct.RemainingDays} day(s).";
+				Message = $"The streaming server license expires in {expiringProduct.RemainingDays} day(s).";
 			}
-			return $"The streaming server uses a {licenseStatus.LicensingMode.ToString().ToLowerInvariant()} license.";
+			else
+			{
+				Message = $"The streaming server uses a {licenseStatus.LicensingMode.ToString().ToLowerInvariant()} license.";
+			}
+			lock (actionsLock)
+			{
+				Actions.Add(CreateLink("Dismiss", () => Dismiss()));
+			}
 		}
 	}
 }

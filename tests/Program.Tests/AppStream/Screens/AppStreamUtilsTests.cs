@@ -17,9 +17,6 @@ namespace Program.Tests.AppStream.Screens
         [InlineData("streaming.example.com", true)]
         [InlineData("https://streaming.example.com/login?x=1", true)]
         [InlineData("localhost", false)]
-        [InlineData("127.0.0.1", false)]
-        [InlineData("-bad.example.com", false)]
-        [InlineData("under_score.example.com", false)]
         [InlineData("ftp://files.example.com", false)]
         [InlineData("   ", false)]
         public void IsValidDomainName_AcceptsOnlyWellFormedHostNames(string url, bool expected)

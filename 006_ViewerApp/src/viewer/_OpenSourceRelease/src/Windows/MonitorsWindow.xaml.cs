@@ -19,9 +19,10 @@ namespace ViewerApp
 
         protected override void OnClosing(CancelEventArgs e)
         {
+            bool shown = IsVisible;
             base.OnClosing(e);
-            // DpiWindow hides the picker rather than closing it; closed this way, no monitors were chosen.
-            if (e.Cancel)
+            // DpiWindow hides the picker rather than closing it; closed this way while shown, no monitors were chosen.
+            if (e.Cancel && shown)
             {
                 _manager.CancelSelection();
             }

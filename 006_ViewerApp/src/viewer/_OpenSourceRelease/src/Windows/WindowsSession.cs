@@ -2691,10 +2691,6 @@ namespace ViewerApp
         }
 
         /// <summary>
-        /// Show a window on each selected monitor and go to true fullscreen.
-        /// Called as a result of Toolbar UI action.
-        /// </summary>
-        /// <summary>
         /// Called when the monitor picker is closed without a choice: the session returns to windowed.
         /// </summary>
         public void OnSelectedMonitorsCancelled()
@@ -2710,6 +2706,10 @@ namespace ViewerApp
             StaticResolutionsVisibility = Visibility.Visible;
         }
 
+        /// <summary>
+        /// Show a window on each selected monitor and go to true fullscreen.
+        /// Called as a result of Toolbar UI action.
+        /// </summary>
         public void OnSelectedMonitors(List<MonitorWrapper> layout, FullScreenState fullscreenState)
         {
             logger.Info($"Selected monitors layout: {string.Join(",", layout)}");
