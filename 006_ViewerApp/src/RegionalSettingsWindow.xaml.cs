@@ -392,6 +392,7 @@ namespace ViewerApp
                 }
                 list?.Sort();
                 comboBox.ItemsSource = list;
+                comboBox.SelectedItem = settings == TIME_ZONE ? _timezoneValue : settings == LOCALE ? _localeValue : _inputMethodValue;
             }
         }
 
