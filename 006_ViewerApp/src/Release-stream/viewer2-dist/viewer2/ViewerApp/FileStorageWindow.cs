@@ -819,7 +819,7 @@ namespace ViewerApp
         {
             if (_pollingTimer == null)
             {
-                _pollingTimer = new DispatcherTimer();
+                _pollingTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher);
                 _pollingTimer.Interval = TimeSpan.FromSeconds(POLLING_INTERVAL_SECONDS);
                 _pollingTimer.Tick += (sender, args) =>
                 {
