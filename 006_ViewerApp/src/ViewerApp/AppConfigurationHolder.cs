@@ -329,7 +329,7 @@ namespace ViewerApp
                 authToken = queryParsed.Get("authToken");
             }
 
-            if (string.IsNullOrEmpty(pass))
+            if (string.IsNullOrEmpty(pass) && string.IsNullOrEmpty(authToken))
             {
                 this.latestShortcut = shortcut;
             }
@@ -421,7 +421,7 @@ namespace ViewerApp
                         var val = property.GetValue(this);
                         if (val != null)
                         {
-                            ini.Write(attribute.ConfigType.ToString(), property.Name, val.ToString());
+                            ini.Write(ConfigTypeToString(attribute.ConfigType), string.IsNullOrEmpty(attribute.ConnectionFileAttributeName) ? property.Name : attribute.ConnectionFileAttributeName, val.ToString());
                         }
                     }
                 }
