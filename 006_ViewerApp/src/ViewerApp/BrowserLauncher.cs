@@ -36,6 +36,7 @@ public class BrowserLauncher
 
     private string GetBrowserArguments(string browserName, string url)
     {
+        url = url.Replace("\"", "%22");
         switch (browserName.ToLower())
         {
             case "chrome":
@@ -67,6 +68,13 @@ public class BrowserLauncher
 
     private bool LaunchWithDefaultHandler(string url)
     {
+        Uri parsed;
+        if (!Uri.TryCreate(url, UriKind.Absolute, out parsed) ||
+            (parsed.Scheme != Uri.UriSchemeHttp && parsed.Scheme != Uri.UriSchemeHttps))
+        {
+            Log.Warn("Refusing to launch non-web URL with default handler");
+            return false;
+        }
         var psi = new ProcessStartInfo
         {
             FileName = url,
