@@ -77,7 +77,7 @@ namespace ViewerApp
         /// </summary>
         private void LoginButton_Click(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(this.usernameBox.Text))
+            if (this.AuthenticationMode != AuthenticationMode.PWD && string.IsNullOrEmpty(this.usernameBox.Text))
             {
                 this.ShowAuthenticationErrorMessage();
                 this.usernameBox.BorderBrush = (SolidColorBrush)FindResource("Error");
