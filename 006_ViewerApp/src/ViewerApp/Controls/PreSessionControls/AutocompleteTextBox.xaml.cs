@@ -171,7 +171,7 @@ namespace ViewerApp
                     newIndex = this.Index + 1;
                     break;
                 default:
-                    break;
+                    return;
             }
 
             if (newIndex >= 0 && newIndex < HistoryList.Count)
