@@ -113,6 +113,7 @@ namespace ViewerApp
             if (currentProperty is null) return null;
             var filteredValue = currentProperty.GetCustomAttributes(typeof(ConfigProperty), false).FirstOrDefault();
             var configType = (filteredValue as ConfigProperty);
+            if (configType is null) return null;
             return saver?.Load(currentProperty.Name, configType.ConfigType.ToString());
         }
         private String[] LoadListSetting(string property)
@@ -121,6 +122,7 @@ namespace ViewerApp
             if (currentProperty is null) return null;
             var filteredValue = currentProperty.GetCustomAttributes(typeof(ConfigProperty), false).FirstOrDefault();
             var configType = (filteredValue as ConfigProperty);
+            if (configType is null) return null;
             return saver?.LoadList(currentProperty.Name, configType.ConfigType.ToString());
         }
 
