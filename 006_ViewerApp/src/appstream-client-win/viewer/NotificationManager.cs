@@ -221,8 +221,20 @@ namespace ViewerApp
                     if (!job.DownloadInvoked)
                     {
                         IsDownloadInProgress = true;
-                        await job.DownloadAsync(PrinterDocFormat.XPS | PrinterDocFormat.PDF);
-                        IsDownloadInProgress = false;
+                        try
+                        {
+                            await job.DownloadAsync(PrinterDocFormat.XPS | PrinterDocFormat.PDF);
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error(ex, $"Error while downloading {job.Name}");
+                            CreateError("Unable to preview printed document", true);
+                            return;
+                        }
+                        finally
+                        {
+                            IsDownloadInProgress = false;
+                        }
                     }
 
                     try
