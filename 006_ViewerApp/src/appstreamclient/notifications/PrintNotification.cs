@@ -73,7 +73,7 @@ namespace ViewerApp
 				{
 					return printFilePath;
 				}
-				File.Copy(printFilePath, desiredFilePath);
+				File.Copy(printFilePath, desiredFilePath, true);
 				_downloadFilePaths.Remove(printerDocFormat);
 				_downloadFilePaths.Add(printerDocFormat, desiredFilePath);
 				return desiredFilePath;
