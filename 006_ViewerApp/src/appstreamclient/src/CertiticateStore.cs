@@ -73,6 +73,8 @@ namespace ViewerApp
         static extern bool CertFreeCertificateContext(IntPtr pCertContext);
         [DllImport("crypt32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern bool CertDeleteCertificateFromStore(IntPtr pCertContext);
+        [DllImport("crypt32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        static extern IntPtr CertDuplicateCertificateContext(IntPtr pCertContext);
 
         [DllImport("kernel32.dll")]
         static extern uint GetLastError();
@@ -177,7 +179,7 @@ namespace ViewerApp
         {
             if (certificate != null && certStoreHandle != IntPtr.Zero)
             {
-                if (!CertDeleteCertificateFromStore(certificate.Handle))
+                if (!CertDeleteCertificateFromStore(CertDuplicateCertificateContext(certificate.Handle)))
                 {
                     logger.Warn("Unable to delete the certificate from the store: %d", GetLastError());
                 }
