@@ -67,7 +67,7 @@ namespace ViewerApp
                 var portInt = App.Configuration.Port;
                 if (!string.IsNullOrEmpty(App.Configuration.Host))
                 {
-                    this.connectionControl.addressBox.Text += ":" + portInt;
+                    this.connectionControl.addressBox.Text = App.Configuration.Host + ":" + portInt;
                     if (!string.IsNullOrEmpty(App.Configuration.WebUrlPath))
                     {
                         if (!App.Configuration.WebUrlPath.StartsWith("/"))
@@ -239,6 +239,7 @@ namespace ViewerApp
                     WebUrlPath = webUrlPath,
                     AuthToken = authToken,
                     SessionID = sessionId,
+                    StartSeamless = App.Configuration.SeamlessWindows,
                     certificateManager = certor,
 
                     Proxy = CreateProxy()
