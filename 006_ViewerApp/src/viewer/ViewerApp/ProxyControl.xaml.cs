@@ -137,6 +137,10 @@ namespace ViewerApp
                 App.Configuration.ProxyUser = usernameBox.Text;
                 App.Configuration.ProxyPassword = passwordControl.Password;
             }
+            else
+            {
+                App.Configuration.ProxyUser = App.Configuration.ProxyPassword = "";
+            }
             App.Configuration.SaveSetting("Transport");
             App.Configuration.SaveSetting(new List<string>() { "ProxyType", "ProxyHost", "ProxyPort", "ProxyUser", "ProxyPassword" });
             App.Configuration.Validate();
