@@ -37,7 +37,7 @@ namespace ViewerApp
                 if (this.CurrentSelectedDevice != newSelectedDevice)
                 {
                     this.CurrentSelectedDevice = newSelectedDevice;
-                    if (this.Webcam.CurrentStatus == StreamingStatus.detached)
+                    if (this.Webcam.CurrentStatus != StreamingStatus.detached)
                     {
                         this.Webcam.Detach();
                     }
