@@ -16,6 +16,11 @@ namespace AppStream
             {
                 ProtocolStreamingUrl = source.ProtocolStreamingUrl;
             }
+
+            if (source.SkipFirstRun)
+            {
+                SkipFirstRun = true;
+            }
         }
     }
 }
