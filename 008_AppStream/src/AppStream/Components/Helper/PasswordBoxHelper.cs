@@ -57,7 +57,7 @@ namespace AppStream.Components.Helper
 
             if (!(bool)GetIsUpdating(passwordBox))
             {
-                passwordBox.Password = (string)e.NewValue;
+                passwordBox.Password = new System.Net.NetworkCredential(string.Empty, (SecureString)e.NewValue).Password;
             }
             passwordBox.PasswordChanged += PasswordChanged;
         }
