@@ -239,6 +239,7 @@ struct NotifyAppBlockStatusMessage {
 }
 
 struct GetUserLogonCertificateMessage {
+  1: optional string RequestId
 }
 
 struct ServerMessage {

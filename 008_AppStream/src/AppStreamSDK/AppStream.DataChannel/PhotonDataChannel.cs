@@ -583,11 +583,27 @@ namespace AppStream.DataChannel
                     });
                     break;
                 case ServerMessageType.GetUserLogonCertificates:
+                {
+                    var certificateRequestId = message.GetUserLogonCertificateMessage?.RequestId;
+                    bool isAwaited;
+                    lock (_requestResponseWaitEventsLock)
+                    {
+                        isAwaited = certificateRequestId != null &&
+                                    _requestResponseWaitEvents.ContainsKey(certificateRequestId);
+                    }
+
+                    if (isAwaited)
+                    {
+                        ProcessRequestResponse(certificateRequestId, message);
+                        break;
+                    }
+
                     Task.Run(() =>
                     {
                         GetUserLogonCertificateReceived?.Invoke(message.GetUserLogonCertificateMessage);
                     });
                     break;
+                }
                 default:
                     Log.Warn($"Ignoring message, since it is unsupported on client. Message Type {message.MessageType}");
                     break;

@@ -69,6 +69,8 @@ namespace Program.Tests.AppStream.Channel
                         return new[] { stale, new ServerMessage { MessageType = ServerMessageType.LaunchAppResp, LaunchAppMessage = new LaunchAppMessage { RequestId = request.RequestId } } };
                     case ClientMessageType.LogonReq:
                         return new[] { stale, new ServerMessage { MessageType = ServerMessageType.LogonResp, LogonMessage = new LogonMessage { RequestId = request.RequestId, Success = true } } };
+                    case ClientMessageType.GetUserLogonCertificateResp:
+                        return new[] { stale, new ServerMessage { MessageType = ServerMessageType.GetUserLogonCertificates, GetUserLogonCertificateMessage = new GetUserLogonCertificateMessage { RequestId = request.RequestId } } };
                     default:
                         return new[] { stale, new ServerMessage
                         {
@@ -87,6 +89,7 @@ namespace Program.Tests.AppStream.Channel
             var launched = await channel.LaunchApp(new LaunchAppRequest { AppId = "notepad", LaunchParams = "-x" });
             var logon = await channel.Logon(new LogonRequest { Username = "user", Password = "secret" });
             var regional = await channel.SetRegionalSettings(new SetRegionalSettingsRequest(new RegionalSettings { Timezone = "UTC", Locale = "en-US", InputMethod = "0409:00000409" }));
+            var certificate = await channel.SendGetUserLogonCertificateResponse(new GetUserLogonCertificateResponse { RequestId = Guid.NewGuid().ToString(), Success = true });
 
             Assert.Equal(host.Received[0].RequestId, launched.RequestId);
             Assert.Equal("notepad", host.Received[0].LaunchAppReq.AppId);
@@ -94,6 +97,7 @@ namespace Program.Tests.AppStream.Channel
             Assert.Equal("user", host.Received[1].LogonReq.Username);
             Assert.True(regional.Success);
             Assert.Equal("en-US", regional.EffectiveRegionalSettings.Locale);
+            Assert.Equal(host.Received[3].RequestId, certificate.RequestId);
         }
 
         [Fact]
