@@ -61,7 +61,7 @@ namespace ViewerApp.FileSystemRedirection
             _fileSystemRedirectionManager.LoadDrives();
             _fileSystemRedirectionManager.LoadDefaultFolders();
             // Disable/Enable shareAll/unShareAll button
-            ControlShareUnshareAllButtonAvailability(fileSystemRedirectionManager.GetDrivesCollection(), fileSystemRedirectionManager.GetFoldersCollection());  // [DCV-7054] If drive/folder collections are empty when data is loaded, button state is not initialized correctly and menu is disabled
+            ControlShareUnshareAllButtonAvailability(fileSystemRedirectionManager.GetDrivesCollection(), fileSystemRedirectionManager.GetFoldersCollection());  // If drive/folder collections are empty when data is loaded, button state is not initialized correctly and menu is disabled
             InitLogicalVolumeMonitor();
             InitItemsControlSource();
             ForceRefreshWindow();
@@ -79,7 +79,7 @@ namespace ViewerApp.FileSystemRedirection
 
         private void ForceRefreshWindow()
         {
-            // [DCV-7139] This is a bug caused by calling RefreshData() function in WPF binding class which
+            // This is a bug caused by calling RefreshData() function in WPF binding class which
             // causes the menu component underneath the LocalDraisAndFolders window to be bolded. We force a window
             // refresh to ensure that the bolded items are not shown.
             WindowState = WindowState.Minimized;
