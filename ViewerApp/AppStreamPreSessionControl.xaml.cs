@@ -58,13 +58,13 @@ namespace ViewerApp
             set { SetValue(UserControlStateProperty, value); }
         }
 
-        public static readonly DependencyProperty DisconningSpinnerStateProperty = DependencyProperty.Register(
+        public static readonly DependencyProperty ShowDisconnectingSpinnerProperty = DependencyProperty.Register(
             "ShowDisconnectingSpinner", typeof(bool), typeof(AppStreamPreSessionControl));
 
         private bool ShowDisconnectingSpinner
         {
-            get { return (bool)GetValue(DisconningSpinnerStateProperty); }
-            set { SetValue(DisconningSpinnerStateProperty, value); }
+            get { return (bool)GetValue(ShowDisconnectingSpinnerProperty); }
+            set { SetValue(ShowDisconnectingSpinnerProperty, value); }
         }
 
         internal enum State

@@ -9,9 +9,9 @@ namespace AppStream.Components
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var da = value != null ? value.ToString() : string.Empty;
-            var sm = parameter.ToString();
-            return da == sm ? Visibility.Visible : Visibility.Collapsed;
+            var currentState = value != null ? value.ToString() : string.Empty;
+            var visibleState = parameter.ToString();
+            return currentState == visibleState ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
