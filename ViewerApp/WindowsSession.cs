@@ -1809,10 +1809,10 @@ namespace ViewerApp
             double widthOffset;
             double heightOffset;
             // compute the menuOffsets controlling for the implicit shrink factor
-            if (((FrameworkElement)mainWindow.mainGrid).ActualWidth > 0 && ((FrameworkElement)mainWindow.mainGrid).ActualHeight > 0)
+            if (mainWindow.mainGrid.ActualWidth > 0 && mainWindow.mainGrid.ActualHeight > 0)
             {
-                widthOffset = mainWindow.ActualWidth - ((FrameworkElement)mainWindow.mainGrid).ActualWidth;
-                heightOffset = mainWindow.ActualHeight - ((FrameworkElement)mainWindow.mainGrid).ActualHeight;
+                widthOffset = mainWindow.ActualWidth - mainWindow.mainGrid.ActualWidth;
+                heightOffset = mainWindow.ActualHeight - mainWindow.mainGrid.ActualHeight;
             }
             else
             {
@@ -1820,7 +1820,7 @@ namespace ViewerApp
                 heightOffset = SystemParameters.WindowNonClientFrameThickness.Top + SystemParameters.WindowNonClientFrameThickness.Bottom;
             }
             widthOffset *= factor.DpiScaleX;
-            heightOffset = (heightOffset + ((FrameworkElement)mainWindow.InSession.toolbarWindowed).ActualHeight) * factor.DpiScaleY;
+            heightOffset = (heightOffset + mainWindow.InSession.toolbarWindowed.ActualHeight) * factor.DpiScaleY;
 
             var windowWidth = sizeInPhysicalPixels.Width * scaleFactorX + widthOffset;
             var windowHeight = sizeInPhysicalPixels.Height * scaleFactorY + heightOffset;

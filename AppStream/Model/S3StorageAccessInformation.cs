@@ -44,7 +44,7 @@ namespace AppStream.Model
                 Bucket = (string) Bucket?.Clone(),
                 Prefix = (string) Prefix?.Clone(),
                 Credentials = (AwsCredentials) Credentials?.Clone(),
-                Expiration = (long) Expiration
+                Expiration = Expiration
             };
         }
     }

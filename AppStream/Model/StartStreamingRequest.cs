@@ -261,15 +261,15 @@ namespace AppStream.Model
 
         public object Clone()
         {
-            var startStreamingRequest = new StartStreamingRequest
+            return new StartStreamingRequest
             {
                 GatewayEndpoint = (string) GatewayEndpoint?.Clone(),
-                IsImageBuilder = (bool) IsImageBuilder,
-                IsAppBlockBuilder = (bool) IsAppBlockBuilder,
-                IsOnDemand = (bool) IsOnDemand,
-                IsDomainJoined = (bool) IsDomainJoined,
-                IsMultiSession = (bool) IsMultiSession,
-                IsLifecycleHookEnabled = (bool) IsLifecycleHookEnabled,
+                IsImageBuilder = IsImageBuilder,
+                IsAppBlockBuilder = IsAppBlockBuilder,
+                IsOnDemand = IsOnDemand,
+                IsDomainJoined = IsDomainJoined,
+                IsMultiSession = IsMultiSession,
+                IsLifecycleHookEnabled = IsLifecycleHookEnabled,
                 ApplicationId = (string) ApplicationId?.Clone(),
                 ApplicationClickTimeInUtc = ApplicationClickTimeInUtc,
                 SessionContext = (string) SessionContext?.Clone(),
@@ -279,10 +279,10 @@ namespace AppStream.Model
                 S3StorageAccessInformation = (S3StorageAccessInformation) this.S3StorageAccessInformation?.Clone(),
                 ReconnectEndpoint = (string) ReconnectEndpoint?.Clone(),
                 OAuth2StorageAccessInformation = OAuth2StorageAccessInformation?.ToList(),
-                IsApplicationSettingsPersistenceEnabled = (bool) IsApplicationSettingsPersistenceEnabled,
-                SessionRemainingTimeInSeconds = (long) SessionRemainingTimeInSeconds,
+                IsApplicationSettingsPersistenceEnabled = IsApplicationSettingsPersistenceEnabled,
+                SessionRemainingTimeInSeconds = SessionRemainingTimeInSeconds,
                 UserSettings = this.UserSettings?.ToList(),
-                AuthHealthCheckTimerIntervalInMillis = (int) AuthHealthCheckTimerIntervalInMillis,
+                AuthHealthCheckTimerIntervalInMillis = AuthHealthCheckTimerIntervalInMillis,
                 SessionId = (string) SessionId?.Clone(),
                 Region = (string) Region?.Clone(), //This clone may not be necessary, since it is a string
                 RegionalSettings = this.RegionalSettings?.ToList(),
@@ -297,8 +297,6 @@ namespace AppStream.Model
                 UseExtendedEndpoints = UseExtendedEndpoints,
                 NativeClientProbeTimeout = NativeClientProbeTimeout
             };
-
-            return startStreamingRequest;
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace AppStream.Model
             {
                 Action = (string)Action?.Clone(),
                 Permission = (string)Permission?.Clone(),
-                MaximumTextLength = (int)MaximumTextLength
+                MaximumTextLength = MaximumTextLength
             };
         }
     }

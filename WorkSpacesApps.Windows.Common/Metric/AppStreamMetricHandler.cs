@@ -87,18 +87,18 @@ namespace WorkSpacesApps.Windows.Common.Metric
 
         public void EmitTime(string metricName, double metricValue, StandardUnit unit, List<Dimension> dimensions = null)
         {
-            EmitMetric(metricName, metricValue, (StandardUnit) unit, dimensions);
+            EmitMetric(metricName, metricValue, unit, dimensions);
         }
 
         public void EmitTime(string metricName, DateTime timeStamp, double metricValue, StandardUnit unit,
             List<Dimension> dimensions = null)
         {
-            EmitMetric(metricName, timeStamp, metricValue, (StandardUnit) unit, dimensions);
+            EmitMetric(metricName, timeStamp, metricValue, unit, dimensions);
         }
 
         private void EmitMetric(string metricName, double metricValue, StandardUnit unit, List<Dimension> dimensions)
         {
-            EmitMetric(metricName, DateTime.UtcNow, metricValue, (StandardUnit) unit, dimensions);
+            EmitMetric(metricName, DateTime.UtcNow, metricValue, unit, dimensions);
         }
 
         private void EmitMetric(string metricName, DateTime timeStamp, double metricValue, StandardUnit unit,
