@@ -47,10 +47,7 @@ namespace ViewerApp
         /// </summary>
         private string GetFullKey(params string[] subkey)
         {
-            string key = string.Join(@"\", subkey);
-            string[] array = [DEFAULTKEY, key];
-            key = string.Join(@"\", array);
-            return key;
+            return string.Join(@"\", DEFAULTKEY, string.Join(@"\", subkey));
         }
 
         private Logger logger = new Logger("");

@@ -61,8 +61,7 @@ namespace ViewerApp
                 Type t = field.PropertyType;
                 if (t == typeof(uint))
                 {
-                    uint myV = uint.Parse(v);
-                    field.SetValue(Target, myV);
+                    field.SetValue(Target, uint.Parse(v));
                 }
                 else if (t == typeof(bool))
                 {

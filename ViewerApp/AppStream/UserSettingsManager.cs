@@ -141,8 +141,7 @@ namespace AppStream
             using (var sha256Hash = SHA256.Create())
             {
                 var bytes = sha256Hash.ComputeHash(Encoding.UTF8.GetBytes($"{awsAccountId}:{stackName}:{userName}"));
-                var hash = BitConverter.ToString(bytes).Replace("-", "").ToLower();
-                return hash;
+                return BitConverter.ToString(bytes).Replace("-", "").ToLower();
             }
         }
     }

@@ -869,8 +869,7 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
             {
                 HttpResponseMessage response = await _httpClient.GetAsync(url);
                 response.EnsureSuccessStatusCode();
-                var responseString = await response.Content.ReadAsStringAsync();
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (HttpRequestException e)
             {

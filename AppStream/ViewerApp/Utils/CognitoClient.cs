@@ -26,11 +26,9 @@ namespace ViewerApp.Utils
                     SessionTokens = new CognitoUserSession(null, null, userPoolInfo.RefreshToken, System.DateTime.Now, System.DateTime.Now.AddDays(30))
                 };
 
-                AuthFlowResponse response = await oldUser.StartWithRefreshTokenAuthAsync(new InitiateRefreshTokenAuthRequest {
+                return await oldUser.StartWithRefreshTokenAuthAsync(new InitiateRefreshTokenAuthRequest {
                     AuthFlowType = AuthFlowType.REFRESH_TOKEN
                 }).ConfigureAwait(false);
-
-                return response;
             }
             finally
             {
