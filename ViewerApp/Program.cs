@@ -47,7 +47,7 @@ namespace ViewerApp
             }
             catch (Exception)
             {
-                return 1359;
+                return ExtensionSsoRelay.ExitInternalError;
             }
         }
     }

@@ -1674,7 +1674,7 @@ namespace ViewerApp
             int count = 0;
             foreach (var monitor in layout.Monitors ?? Enumerable.Empty<DcvWpf.Monitor>())
             {
-                if (monitor.Width >= 3840 && monitor.Height >= 2160)
+                if (monitor.Width >= AppStreamViewerApp.Common.Constants.MinimumWidth4k && monitor.Height >= AppStreamViewerApp.Common.Constants.MinimumHeight4k)
                 {
                     count++;
                 }
@@ -1682,7 +1682,7 @@ namespace ViewerApp
 
             if (count > 0)
             {
-                AppStreamMetricHandler.EmitCount("Streaming.Resolution.4k", 1);
+                AppStreamMetricHandler.EmitCount(AppStreamViewerApp.Common.Constants.StreamingResolution4kMetric, 1);
                 _is4KMetricEmitted = true;
                 logger.Info("User is streaming with 4K monitor. Number of 4K monitors connected: ", count);
             }

@@ -79,8 +79,8 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
                 var checkResponse = await _silentUpdateWorker.CheckForUpdates(appStreamInstallerUris, fallbackMode, _stoppingToken);
 
                 // Use server-supplied timing overrides if present, otherwise use defaults
-                var processWaitRetryMs = 1000 * (checkResponse.ProcessWaitRetrySeconds ?? 15);
-                var extendedCooldownMs = _updateCheckIntervalNormal * (checkResponse.ExtendedCooldownHours ?? 24);
+                var processWaitRetryMs = 1000 * (checkResponse.ProcessWaitRetrySeconds ?? DownloadPolicy.ProcessWaitRetryIntervalSeconds);
+                var extendedCooldownMs = _updateCheckIntervalNormal * (checkResponse.ExtendedCooldownHours ?? DownloadPolicy.ExtendedUpdateCheckIntervalHours);
 
                 switch (checkResponse.Result)
                 {
@@ -99,13 +99,13 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
 
                     case UpdateCheckResult.RetryExtended:
                         _processWaitCount = 0;
-                        _log.Info($"Permanent failure — backing off to extended interval ({checkResponse.ExtendedCooldownHours ?? 24}hr).");
+                        _log.Info($"Permanent failure — backing off to extended interval ({checkResponse.ExtendedCooldownHours ?? DownloadPolicy.ExtendedUpdateCheckIntervalHours}hr).");
                         _timer?.Change(extendedCooldownMs, _updateCheckIntervalNormal);
                         break;
 
                     default:
                         _processWaitCount = 0;
-                        _log.Info($"Update check complete (result={checkResponse.Result}). Next check in {60}min.");
+                        _log.Info($"Update check complete (result={checkResponse.Result}). Next check in {DownloadPolicy.StandardUpdateCheckIntervalMinutes}min.");
                         _timer?.Change(_updateCheckIntervalNormal, _updateCheckIntervalNormal);
                         break;
                 }

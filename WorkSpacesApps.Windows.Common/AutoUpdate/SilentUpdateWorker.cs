@@ -256,8 +256,8 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
 
         private async Task<DownloadFailureReason> DownloadWithRetryAsync(string url, string destinationPath, int? maxInitialDelayMinutes, int? downloadRateLimitMBps, CancellationToken cancellationToken = default(CancellationToken))
         {
-            var effectiveRateLimitBytes = (downloadRateLimitMBps ?? 3) * 1_000_000L;
-            var effectiveMaxDelay = TimeSpan.FromMinutes(maxInitialDelayMinutes ?? 360);
+            var effectiveRateLimitBytes = (downloadRateLimitMBps ?? DownloadPolicy.DefaultDownloadRateLimitMBps) * 1_000_000L;
+            var effectiveMaxDelay = TimeSpan.FromMinutes(maxInitialDelayMinutes ?? DownloadPolicy.DefaultDownloadMaxDelayMinutes);
             var initialDelayMs = new Random().Next(0, (int)Math.Min(effectiveMaxDelay.TotalMilliseconds, int.MaxValue));
             var initialDelay = TimeSpan.FromMilliseconds(initialDelayMs);
             if (initialDelay > TimeSpan.Zero)
@@ -268,7 +268,7 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
             _metricHandler.EmitCount("DownloadStarted", 1);
             var downloadWallClock = new Stopwatch();
 
-            for (var attempt = 0; attempt <= 3; attempt++)
+            for (var attempt = 0; attempt <= DownloadPolicy.MaxRetryAttempts; attempt++)
             {
                 try
                 {
@@ -284,7 +284,7 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
 
                     _log.Error($"Download attempt {attempt + 1} failed: {failureReason.FailureType} - {ex.Message}");
 
-                    if (!failureReason.IsTransient() || attempt == 3)
+                    if (!failureReason.IsTransient() || attempt == DownloadPolicy.MaxRetryAttempts)
                     {
                         _metricHandler.EmitCount("DownloadFault", 1, new List<Dimension>
                         {
@@ -295,7 +295,7 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
                     }
 
                     var backoffDelayMs = CalculateBackoffDelayMs(attempt);
-                    _log.Info($"Retrying in {backoffDelayMs / 1000}s (attempt {attempt + 1}/{3})");
+                    _log.Info($"Retrying in {backoffDelayMs / 1000}s (attempt {attempt + 1}/{DownloadPolicy.MaxRetryAttempts})");
                     await Task.Delay(backoffDelayMs, cancellationToken).ConfigureAwait(false);
                 }
             }
@@ -305,7 +305,7 @@ namespace WorkSpacesApps.Windows.Common.AutoUpdate
 
         private int CalculateBackoffDelayMs(int attempt)
         {
-            var baseDelay = ReadTimeoutMs * (1 << attempt);
+            var baseDelay = DownloadPolicy.BaseRetryDelayMs * (1 << attempt);
 
             var jitter = new Random().Next(0, baseDelay / 2);
 
