@@ -68,9 +68,7 @@ public class BrowserLauncher
 
     private bool LaunchWithDefaultHandler(string url)
     {
-        Uri parsed;
-        if (!Uri.TryCreate(url, UriKind.Absolute, out parsed) ||
-            (parsed.Scheme != Uri.UriSchemeHttp && parsed.Scheme != Uri.UriSchemeHttps))
+        if (!AppStream.Utils.AppStreamUtils.IsValidUrl(url))
         {
             Log.Warn("Refusing to launch non-web URL with default handler");
             return false;

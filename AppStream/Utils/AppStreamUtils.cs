@@ -228,6 +228,11 @@ namespace AppStream.Utils
 
         public static void OpenUrlInLocalBrowserConsumeException(string url)
         {
+            if (!IsValidUrl(url))
+            {
+                Log.Warn("Not opening a non-web url in the local browser");
+                return;
+            }
             try
             {
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
