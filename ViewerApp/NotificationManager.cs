@@ -286,13 +286,13 @@ namespace ViewerApp
                     IsPrintInProgress = false;
                     return;
                 }
-                if (!printNotification.Job.DownloadInvoked)
-                {
-                    await printNotification.Job.DownloadAsync(PrinterDocFormat.XPS);
-                }
                 XpsPrintable printable = null;
                 try
                 {
+                    if (!printNotification.Job.DownloadInvoked)
+                    {
+                        await printNotification.Job.DownloadAsync(PrinterDocFormat.XPS);
+                    }
                     var path = printNotification.GetPrintFilePath(PrinterDocFormat.XPS);
                     printable = new XpsPrintable(path);
                     SendToPrinter(dlg, printable, printNotification.Job);
