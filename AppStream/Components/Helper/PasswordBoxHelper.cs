@@ -55,7 +55,7 @@ namespace AppStream.Components.Helper
             PasswordBox passwordBox = sender as PasswordBox;
             passwordBox.PasswordChanged -= PasswordChanged;
 
-            if (!(bool)GetIsUpdating(passwordBox))
+            if (!GetIsUpdating(passwordBox))
             {
                 passwordBox.Password = new System.Net.NetworkCredential(string.Empty, (SecureString)e.NewValue).Password;
             }
