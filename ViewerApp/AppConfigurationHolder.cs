@@ -493,8 +493,7 @@ namespace ViewerApp
             var attribute =
                 pi.GetCustomAttributes(typeof(ConfigProperty), false).FirstOrDefault() as ConfigProperty;
 
-            var ret = this.saver?.Load(pi.Name, new string[] {attribute.ConfigType.ToString()});
-            return ret;
+            return this.saver?.Load(pi.Name, new string[] {attribute.ConfigType.ToString()});
         }
 
         private string[] LoadListSetting(string property)
@@ -508,8 +507,7 @@ namespace ViewerApp
             var attribute =
                 pi.GetCustomAttributes(typeof(ConfigProperty), false).FirstOrDefault() as ConfigProperty;
 
-            var ret = this.saver?.LoadList(pi.Name, new string[] {attribute.ConfigType.ToString()});
-            return ret;
+            return this.saver?.LoadList(pi.Name, new string[] {attribute.ConfigType.ToString()});
         }
 
         private static string ConfigTypeToString(ConfigType type)
